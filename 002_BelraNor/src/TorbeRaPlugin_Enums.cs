@@ -1,0 +1,80 @@
+namespace BelraNor
+{
+    public enum GroupingMode
+    {
+        /// <summary>
+        /// Implicit values 0, 1 and 2, so the default value is Student.
+        /// </summary>
+        Student,
+        Family,
+        FacultyStaffAlumni
+    }
+    /// <summary>
+    /// Explicit, non-contiguous ids. Keep each number as it is when adding or reordering members.
+    /// </summary>
+    public enum BaseRoles
+    {
+        AllSchool = 1,
+        Student = 14,
+        Teacher = 15,
+        Parent = 16,
+        Alumni = 17,
+        Coach = 18,
+        Public = 20,
+        IncomingStudent = 22,
+        ParentOfIncomingStudent = 23,
+        NonTeachingStaff = 332,
+        Candidate = 554,
+        PastCandidate = 555,
+        Trustee = 556,
+        PastTrustee = 557,
+        PastTeacher = 559,
+        PastNonTeachingStaff = 560,
+        PastCoach = 561,
+        PastStudent = 562,
+        ParentOfCandidate = 563,
+        ParentOfPastCandidate = 564,
+        ParentOfPastStudent = 565,
+        ParentOfAlumni = 566,
+        Official = 1579,
+        PastOfficial = 1580,
+        Advisor = 4337,
+        PastAdvisor = 4338,
+        DormSupervisor = 4343,
+        PastDormSupervisor = 4344,
+        ActivityLeader = 4623,
+        PastActivityLeader = 4624,
+        EducationalConsultant = 10102,
+        PendingTeacher = 10114,
+        PendingCoach = 10115,
+        PendingNonTeachingStaff = 10116,
+        PendingAdvisor = 10117,
+        PendingDormSupervisor = 10118,
+        PendingActivityLeader = 10119,
+        Grandparent = 10180,
+        GrandparentOfIncomingStudent = 10181,
+        GrandparentOfCandidate = 10182,
+        GrandparentOfPastCandidate = 10183,
+        GrandparentOfPastStudent = 10184,
+        GrandparentOfAlumni = 10185,
+    }
+
+    public enum FieldDifferenceType
+    {
+        /// <summary>
+        /// Zero means no difference, and it is also the default value.
+        /// </summary>
+        AllSame = 0,
+        ThisDifferent = 1,
+        OtherDifferent = 2
+    }
+
+    /// <summary>
+    /// Stored as a byte. The default value 0 allows fallback matching.
+    /// </summary>
+    internal enum FallbackMatchingBehavior : byte
+    {
+        AllowFallbackMatching = 0,
+        DoNotAllowFallbackMatching = 1
+    }
+}

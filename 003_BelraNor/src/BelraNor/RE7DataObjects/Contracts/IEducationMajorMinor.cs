@@ -1,0 +1,9 @@
+using System;
+
+namespace BelraNor.RE7DataObjects.Contracts
+{
+    public interface IEducationMajorMinor
+    {
+        String Description { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace BelraNor.RE7DataObjects.Contracts
+{
+    public interface IPhonesParent
+    {
+        IPhones Phones { get; }
+    }
+}

@@ -1,0 +1,14 @@
+using BelraNor.RE7DataObjects.Organization;
+using BelraNor.RE7DataObjects.Constituent;
+
+namespace BelraNor.RE7DataObjects
+{
+    /// <summary>
+    /// Plain holder of a record ID and a constituent flag.
+    /// </summary>
+    public class RecordConstituency
+    {
+        public int ID { get; set; }
+        public bool IsConstituent { get; set; }
+    }
+}
