@@ -57,7 +57,7 @@ namespace BelraNor.RE7DataObjects
                     if (systemBusinessRules != null)
                     {
                         systemBusinessRules.CloseDown();
-                        Marshal.ReleaseComObject(systemBusinessRules);
+                        ComObject.Release(systemBusinessRules);
                     }
                 }
             }

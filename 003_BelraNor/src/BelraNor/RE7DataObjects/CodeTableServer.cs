@@ -257,7 +257,7 @@ namespace BelraNor.RE7DataObjects {
                     } finally {
                         if (topObject != null) {
                             topObject.CloseDown();
-                            Marshal.ReleaseComObject(topObject);
+                            ComObject.Release(topObject);
                         }
                     }
                 }
@@ -339,12 +339,12 @@ namespace BelraNor.RE7DataObjects {
                 } finally {
                     if (countryTopObject != null) {
                         countryTopObject.CloseDown();
-                        Marshal.ReleaseComObject(countryTopObject);
+                        ComObject.Release(countryTopObject);
                     }
 
                     if (tableEntryTopObject != null) {
                         tableEntryTopObject.CloseDown();
-                        Marshal.ReleaseComObject(tableEntryTopObject);
+                        ComObject.Release(tableEntryTopObject);
                     }
                 }
             }
@@ -433,7 +433,7 @@ namespace BelraNor.RE7DataObjects {
             } finally {
                 if (codeTablesSvr != null) {
                     codeTablesSvr.CloseDown();
-                    Marshal.ReleaseComObject(codeTablesSvr);
+                    ComObject.Release(codeTablesSvr);
                 }
             }
         }
@@ -485,7 +485,7 @@ namespace BelraNor.RE7DataObjects {
                 tceType.InvokeMember("CloseDown", BindingFlags.InvokeMethod, null, tce, null);
             } finally {
                 if (tce != null) {
-                    Marshal.ReleaseComObject(tce);
+                    ComObject.Release(tce);
                     tce = null;
                 }
             }

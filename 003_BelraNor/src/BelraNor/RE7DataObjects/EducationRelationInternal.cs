@@ -221,7 +221,7 @@ namespace BelraNor.RE7DataObjects
                 // Releasing the COM wrapper and then clearing the field makes a second call do
                 // nothing and stops any later use of this instance from reaching the released
                 // object.
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(this.DataObject);
+                ComObject.Release(this.DataObject);
                 this.DataObject = null;
             }
         }

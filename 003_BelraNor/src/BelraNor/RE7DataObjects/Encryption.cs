@@ -37,7 +37,7 @@ namespace BelraNor.RE7DataObjects
 			try
 			{
 				se = new SymmetricEncryptionProvider();
-				se.Init(SymmetricEncryptionAlgorhithm.SE_RIJNDAEL, key);
+				se.Init(SymmetricEncryptionAlgorhithm.Rijndael, key);
 				value = se.Decrypt(encryptedValue);
 			}
 			finally
@@ -55,7 +55,7 @@ namespace BelraNor.RE7DataObjects
 			try
 			{
 				se = new SymmetricEncryptionProvider();
-				se.Init(SymmetricEncryptionAlgorhithm.SE_RIJNDAEL, key);
+				se.Init(SymmetricEncryptionAlgorhithm.Rijndael, key);
 				value = se.Encrypt(decryptedValue);
 			}
 			finally

@@ -41,7 +41,7 @@ namespace BelraNor.RE7DataObjects
                 _fieldFormatter.CloseDown();
                 // CloseDown runs first, while the reference is still held, and only then is the
                 // wrapper released.
-                Marshal.ReleaseComObject(_fieldFormatter);
+                ComObject.Release(_fieldFormatter);
             }
         }
 

@@ -46,7 +46,7 @@ namespace BelraNor.RE7DataObjects
 				finally
 				{
 					generalInfo.CloseDown();
-					Marshal.ReleaseComObject(generalInfo);
+					ComObject.Release(generalInfo);
 				}
 			}
 			return fiscalYearEnds;
@@ -155,7 +155,7 @@ namespace BelraNor.RE7DataObjects
 				if (cc != null)
 				{
 					cc.CloseDown();
-					Marshal.ReleaseComObject(cc);
+					ComObject.Release(cc);
 				}
 			}
 		}

@@ -271,7 +271,7 @@ namespace BelraNor.RE7DataObjects
                 ((IBBTopObject)DataObject).CloseDown();
 
                 // Dispose the COM DataObject 
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(DataObject);
+                ComObject.Release(DataObject);
                 DataObject = null;
             }
         }

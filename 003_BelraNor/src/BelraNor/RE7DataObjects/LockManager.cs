@@ -79,7 +79,7 @@ namespace BelraNor.RE7DataObjects
             if (_lockManager != null)
             {
                 // This only releases the reference and makes no CloseDown call on the object.
-                Marshal.ReleaseComObject(_lockManager);
+                ComObject.Release(_lockManager);
             }
         }
 

@@ -364,7 +364,7 @@ namespace BelraNor.RE7DataObjects
                 if (DataObject is IBBTopObject)
                 {
                     ((IBBTopObject)DataObject).CloseDown();
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(DataObject);
+                    ComObject.Release(DataObject);
                     DataObject = null;
                 }
             }

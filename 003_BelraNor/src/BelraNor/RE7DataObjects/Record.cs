@@ -195,7 +195,7 @@ namespace BelraNor.RE7DataObjects
                             if (educations2 != null)
                             {
                                 educations2.CloseDown();
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(educations2);
+                                ComObject.Release(educations2);
                                 educations2 = null;
                             }
                         }
@@ -244,7 +244,7 @@ namespace BelraNor.RE7DataObjects
                             if (ind2 != null)
                             {
                                 ind2.CloseDown();
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(ind2);
+                                ComObject.Release(ind2);
                                 ind2 = null;
                             }
                         }
@@ -293,7 +293,7 @@ namespace BelraNor.RE7DataObjects
                             if (org2 != null)
                             {
                                 org2.CloseDown();
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(org2);
+                                ComObject.Release(org2);
                                 org2 = null;
                             }
                         }
@@ -858,7 +858,7 @@ namespace BelraNor.RE7DataObjects
                     if (constituentForm != null)
                     {
                         constituentForm.CloseDown();
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(constituentForm);
+                        ComObject.Release(constituentForm);
                     }
                 }
             }
@@ -872,7 +872,7 @@ namespace BelraNor.RE7DataObjects
             if (this.DataObject != null && this.DataObject is IBBTopObject)
             {
                 ((IBBTopObject)this.DataObject).CloseDown();
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(this.DataObject);
+                ComObject.Release(this.DataObject);
                 this.DataObject = null;
                 this._record = null;
             }

@@ -1,5 +1,3 @@
-using BelraNor.RE7DataObjects.Organization;
-using BelraNor.RE7DataObjects.Constituent;
 
 namespace BelraNor.RE7DataObjects
 {

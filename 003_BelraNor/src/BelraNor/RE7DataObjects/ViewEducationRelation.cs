@@ -1,6 +1,4 @@
-using BelraNor.RE7DataObjects.Constituent;
 using BelraNor.RE7DataObjects.Contracts;
-using BelraNor.RE7DataObjects.Organization;
 
 namespace BelraNor.RE7DataObjects
 {

@@ -4,12 +4,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     using System.Runtime.InteropServices;
     using System.Security;
     
-    /// <summary>
-    /// TypeIdentifierAttribute marks this as a local copy of a type library type. Its scope GUID
-    /// and name must stay exactly as shown for the runtime to treat it as the same type declared
-    /// elsewhere.
-    /// </summary>
-    [TypeIdentifierAttribute("9c06fd0c-0d04-11d2-bc7d-00e0290e1347", "Eltelix.PIA.RE7.BBInterfaces.BYPASS_FLAG")]
     [GuidAttribute("50F4B5C1-8633-11D3-BDAC-00C04F20D2DD")]
     public enum BYPASS_FLAG {
         
@@ -74,9 +68,12 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
         /// most higher flags are not included, and adding a flag leaves this value unchanged.
         /// </summary>
         BYPASS_ALL = 41439,
+
+        byConstituent = 268435456,
+
+        byPackage = 536870912,
     }
     
-    [TypeIdentifierAttribute("9c06fd0c-0d04-11d2-bc7d-00e0290e1347", "Eltelix.PIA.RE7.BBInterfaces.EBBEnvironmentOptions")]
     [GuidAttribute("FCED7B78-8835-4B06-94B4-55A4C55FDB0A")]
     public enum EBBEnvironmentOptions {
         
@@ -87,7 +84,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
         eo_SEPASetting,
     }
     
-    [TypeIdentifierAttribute("9c06fd0c-0d04-11d2-bc7d-00e0290e1347", "Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers")]
     [GuidAttribute("1744D7F9-C04C-11D2-BD15-00E0290E1347")]
     public enum ECodeTableNumbers {
         
@@ -512,23 +508,20 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     [ComImport()]
     [GuidAttribute("65248E45-A58A-4131-BAE5-1BD6E550CC57")]
     [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-    [TypeIdentifierAttribute()]
     public interface IBBCOMRoomate {
         
         /// <summary>
-        /// The result is marshalled as IDispatch, so callers receive a plain object and must cast
-        /// it.
+        /// The result is marshalled as IDispatch, so callers receive it late-bound, as dynamic.
         /// </summary>
         [DispIdAttribute(0x60030000)]
         [return: MarshalAs(UnmanagedType.IDispatch)]
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-        object CreateObjectInSameApartment([In(), MarshalAs(UnmanagedType.BStr)] string progid);
+        dynamic CreateObjectInSameApartment([In(), MarshalAs(UnmanagedType.BStr)] string progid);
     }
     
     [ComImport()]
     [GuidAttribute("604F98BB-7EFD-11D2-BC71-00E0290E1343")]
     [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-    [TypeIdentifierAttribute()]
     public interface IBBSecurityAccess {
         
         /// <summary>
@@ -542,7 +535,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     [ComImport()]
     [GuidAttribute("9C06FD18-0D04-11D2-BC7D-00E0290E1347")]
     [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-    [TypeIdentifierAttribute()]
     public interface IBBSessionContext {
         
         /// <summary>
@@ -564,12 +556,28 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
             get;
         }
 
+        /// <summary>
+        /// The context also creates host objects in its own apartment, by ProgId.
+        /// </summary>
+        dynamic CreateObjectInSameApartment([In(), MarshalAs(UnmanagedType.BStr)] string progid);
+
+        /// <summary>
+        /// VersionInfo is a parameterised property: one part of the host's version per call.
+        /// </summary>
+        dynamic get_VersionInfo([In()] BBVersionInfo lVersionInfo);
+
+        /// <summary>
+        /// The default property hands out the session's named host services, such as its data
+        /// sets object.
+        /// </summary>
+        dynamic this[[In(), MarshalAs(UnmanagedType.BStr)] string key] {
+            get;
+        }
     }
     
     [ComImport()]
     [GuidAttribute("0069592C-03C3-499D-8560-C5609514950C")]
     [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-    [TypeIdentifierAttribute()]
     public interface IBBSessionContext2 {
         /// <summary>
         /// The indexer is exposed under the name SessionEnvironment. It returns a VARIANT, so the
@@ -588,7 +596,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     [ComImport()]
     [GuidAttribute("659ADB4F-33CA-11D3-9062-00C04F75D3B8")]
     [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-    [TypeIdentifierAttribute()]
     public interface IBBShellHost {
         
         [DispIdAttribute(0x68030003)]
@@ -604,7 +611,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     [ComImport()]
     [GuidAttribute("DEF4E461-4E47-11D2-BCC0-00E0290E1347")]
     [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
-    [TypeIdentifierAttribute()]
     public interface IBBTransactor {
         
         /// <summary>

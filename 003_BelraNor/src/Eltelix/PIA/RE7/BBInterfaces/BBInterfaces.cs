@@ -1,36 +1,16 @@
 namespace Eltelix.PIA.RE7.BBInterfaces {
 
     /// <summary>
-    /// Dispatch interface for BBCOMRoomate Class
-    /// </summary>
-    /// <guid>65248E45-A58A-4131-BAE5-1BD6E550CC57</guid>
-    [System.Runtime.InteropServices.ComImport()]
-    [System.Runtime.InteropServices.TypeIdentifier()]
-    [System.Runtime.InteropServices.Guid("65248E45-A58A-4131-BAE5-1BD6E550CC57")]
-    public interface IBBCOMRoomate {
-
-        /// <summary>
-        /// The returned object travels back as IDispatch, so callers get late-bound access and must
-        /// cast or call through dynamic dispatch; the progid is passed as a BSTR.
-        /// </summary>
-        [System.Runtime.InteropServices.DispId(1610809344)]
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.IDispatch)]
-        object CreateObjectInSameApartment([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] [System.Runtime.InteropServices.In()] string progid);
-    }
-
-    /// <summary>
     /// Dispatch interface for BBConstitAddresses Class
     /// </summary>
     /// <guid>851E7AB9-92FA-43BF-88FA-3EE87C8EF712</guid>
     [System.Runtime.InteropServices.ComImport()]
-    [System.Runtime.InteropServices.TypeIdentifier()]
     [System.Runtime.InteropServices.Guid("851E7AB9-92FA-43BF-88FA-3EE87C8EF712")]
     public interface IBBConstitAddresses {
 
         /// <summary>
-        /// Each interface is declared with ComImport and TypeIdentifier, so the CLR treats it as
-        /// equivalent to the same interface in the primary interop assembly by its GUID. Changing
-        /// the GUID, member order or DispIds breaks that match and calls land on the wrong member.
+        /// Each interface is declared with ComImport and its GUID. Changing the GUID, member order or
+        /// DispIds breaks the match with the COM interface and calls land on the wrong member.
         /// </summary>
         [System.Runtime.InteropServices.DispId(1745027072)]
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)]
@@ -57,17 +37,16 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     /// </summary>
     /// <guid>9C06FD13-0D04-11D2-BC7D-00E0290E1347</guid>
     [System.Runtime.InteropServices.ComImport()]
-    [System.Runtime.InteropServices.TypeIdentifier()]
     [System.Runtime.InteropServices.Guid("9C06FD13-0D04-11D2-BC7D-00E0290E1347")]
     public interface IBBDataObject {
 
         /// <summary>
         /// IndexerName keeps the COM property name "Fields" while C# exposes it as an indexer. The
         /// key is a field constant such as a member of ESystemBusinessRulesFields or EUSERFields
-        /// cast to int, and the value is a VARIANT, so callers must convert the result themselves.
+        /// cast to int, and the value is a VARIANT, which callers receive as dynamic.
         /// </summary>
         [System.Runtime.CompilerServices.IndexerName("Fields")]
-        object this[[System.Runtime.InteropServices.In()] int lFieldConstant] {
+        dynamic this[[System.Runtime.InteropServices.In()] int lFieldConstant] {
             // Getter and setter share DispId 1745027072, as a COM property's get and put do;
             // giving them different ids would split one property into two.
             [System.Runtime.InteropServices.DispId(1745027072)]
@@ -95,7 +74,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     /// </summary>
     /// <guid>AC8A3770-D6CF-4873-B545-EB8966C63DBD</guid>
     [System.Runtime.InteropServices.ComImport()]
-    [System.Runtime.InteropServices.TypeIdentifier()]
     [System.Runtime.InteropServices.Guid("AC8A3770-D6CF-4873-B545-EB8966C63DBD")]
     public interface IBBFieldFormatter {
 
@@ -113,7 +91,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     /// </summary>
     /// <guid>9C06FD0D-0D04-11D2-BC7D-00E0290E1347</guid>
     [System.Runtime.InteropServices.ComImport()]
-    [System.Runtime.InteropServices.TypeIdentifier()]
     [System.Runtime.InteropServices.Guid("9C06FD0D-0D04-11D2-BC7D-00E0290E1347")]
     public interface IBBMetaField {
 
@@ -141,15 +118,14 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     /// </summary>
     /// <guid>1A2CD306-B1EE-4CD7-9973-99F258F6D7AC</guid>
     [System.Runtime.InteropServices.ComImport()]
-    [System.Runtime.InteropServices.TypeIdentifier()]
     [System.Runtime.InteropServices.Guid("1A2CD306-B1EE-4CD7-9973-99F258F6D7AC")]
     public interface IBBPhonesParent {
 
         /// <summary>
-        /// The phone list is returned as the generic UI collection, so items come back as
-        /// IBBDataObject and are read through field constants.
+        /// The phone list is returned as the phones collection, a UI collection, so items come back
+        /// as IBBDataObject and are read through field constants.
         /// </summary>
-        Eltelix.PIA.RE7.BBInterfaces.IBBUICollection Phones {
+        Eltelix.PIA.RE7.BBInterfaces.IBBPhonesAPI Phones {
             [System.Runtime.InteropServices.DispId(1610809344)]
             [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)]
             get;
@@ -161,7 +137,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     /// </summary>
     /// <guid>64D8DF31-3EA6-11D2-BCB1-00E0290E1347</guid>
     [System.Runtime.InteropServices.ComImport()]
-    [System.Runtime.InteropServices.TypeIdentifier()]
     [System.Runtime.InteropServices.Guid("64D8DF31-3EA6-11D2-BCB1-00E0290E1347")]
     public interface IBBSearchScreen {
 
@@ -238,6 +213,13 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
         [System.Runtime.CompilerServices.SpecialName()]
         [System.Runtime.InteropServices.DispId(1745027072)]
         void set_CustomProperty([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] [System.Runtime.InteropServices.In()] string sPropertyName, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Struct)] [System.Runtime.InteropServices.In()] object __MIDL_0946);
+
+        /// <summary>
+        /// The same property as a whole, indexed by name: CustomProperty["X"] = value.
+        /// </summary>
+        dynamic CustomProperty {
+            get;
+        }
     }
 
     /// <summary>
@@ -245,7 +227,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     /// </summary>
     /// <guid>084A3FB1-BE0B-11D3-BDDC-00C04F20D2DD</guid>
     [System.Runtime.InteropServices.ComImport()]
-    [System.Runtime.InteropServices.TypeIdentifier()]
     [System.Runtime.InteropServices.Guid("084A3FB1-BE0B-11D3-BDDC-00C04F20D2DD")]
     public interface IBBTopLockable {
 
@@ -262,9 +243,8 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     /// </summary>
     /// <guid>1608EC31-C04F-11D2-BD15-00E0290E1347</guid>
     [System.Runtime.InteropServices.ComImport()]
-    [System.Runtime.InteropServices.TypeIdentifier()]
     [System.Runtime.InteropServices.Guid("1608EC31-C04F-11D2-BD15-00E0290E1347")]
-    public interface IBBTopObject {
+    public interface IBBTopObject : IBBDataObject {
 
         /// <summary>
         /// Init takes the session context by ref and is declared before Load; the DispIds run from
@@ -299,7 +279,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
     /// </summary>
     /// <guid>79B54331-3C50-11D2-BCAE-00E0290E1347</guid>
     [System.Runtime.InteropServices.ComImport()]
-    [System.Runtime.InteropServices.TypeIdentifier()]
     [System.Runtime.InteropServices.Guid("79B54331-3C50-11D2-BCAE-00E0290E1347")]
     public interface IBBUICollection : System.Collections.IEnumerable {
 
@@ -325,13 +304,12 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
 
     /// <guid>A3F72311-D702-11D2-9021-00C04F6489AF</guid>
     [System.Runtime.InteropServices.Guid("A3F72311-D702-11D2-9021-00C04F6489AF")]
-    [System.Runtime.InteropServices.TypeIdentifier("9c06fd0c-0d04-11d2-bc7d-00e0290e1347", "Eltelix.PIA.RE7.BBInterfaces.ESystemBusinessRulesFields")]
     public enum ESystemBusinessRulesFields {
 
         /// <summary>
         /// These values are field constants for the system business rules record, passed as int to
-        /// the IBBDataObject indexer. TypeIdentifier ties the enum to the interop type library by
-        /// name, so values must not be renumbered or reordered.
+        /// the IBBDataObject indexer. They are the type library's numbers, so values must not be
+        /// renumbered or reordered.
         /// </summary>
         SBR_BusinessRulesID = 1,
 
@@ -654,8 +632,7 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
         SBR_DeceasedMembershipDropReason = 156,
 
         /// <summary>
-        /// The name is spelt "Reaseon" here and must stay so, because TypeIdentifier matching uses
-        /// these names.
+        /// The name is spelt "Reaseon" here, as in the type library.
         /// </summary>
         SBR_DeceasedMembershipDropReaseonType = 157,
 
@@ -790,7 +767,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces {
 
     /// <guid>50AE8041-D8A9-11D2-BD27-00E0290E1347</guid>
     [System.Runtime.InteropServices.Guid("50AE8041-D8A9-11D2-BD27-00E0290E1347")]
-    [System.Runtime.InteropServices.TypeIdentifier("9c06fd0c-0d04-11d2-bc7d-00e0290e1347", "Eltelix.PIA.RE7.BBInterfaces.EUSERFields")]
     public enum EUSERFields {
 
         /// <summary>

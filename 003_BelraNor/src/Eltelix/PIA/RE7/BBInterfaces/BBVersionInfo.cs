@@ -6,7 +6,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces
     /// <summary>
     /// Members after the first are numbered consecutively, so BBVI_MF_DATABASE equals 8.
     /// </summary>
-    [TypeIdentifier("9c06fd0c-0d04-11d2-bc7d-00e0290e1347", "Eltelix.PIA.RE7.BBInterfaces.BBVersionInfo")]
     [Guid("8D4D9691-DA6D-11D3-BDEE-00C04F20D2DD")]
     public enum BBVersionInfo
     {

@@ -1,12 +1,6 @@
 namespace Eltelix.PIA.RE7.BBInterfaces
 {
-	/// <summary>
-	/// Embedded interop type: the Guid and TypeIdentifier pair must match the type library entry
-	/// for type equivalence to hold.
-	/// </summary>
 	[System.Runtime.InteropServices.GuidAttribute("1744D7CC-C04C-11D2-BD15-00E0290E1347")]
-	[System.Runtime.InteropServices.TypeIdentifierAttribute("9c06fd0c-0d04-11d2-bc7d-00e0290e1347", "Eltelix.PIA.RE7.BBInterfaces.EST_PhoneForm" +
-		"at")]
 	public enum EST_PhoneFormat
 	{
 		/// <summary>

@@ -3,7 +3,6 @@ namespace Eltelix.PIA.RE7.BBInterfaces
 	/// <summary>
 	/// Embedded interop type; Guid and identifier must stay as in the type library.
 	/// </summary>
-	[System.Runtime.InteropServices.TypeIdentifierAttribute("9c06fd0c-0d04-11d2-bc7d-00e0290e1347", "Eltelix.PIA.RE7.BBInterfaces.EST_PhoneType")]
 	[System.Runtime.InteropServices.GuidAttribute("1744D7CB-C04C-11D2-BD15-00E0290E1347")]
 	public enum EST_PhoneType
 	{

@@ -1,13 +1,8 @@
 namespace Eltelix.PIA.RE7.BBInterfaces
 {
 	/// <summary>
-	/// The TypeIdentifier scope and name plus this Guid are what let the runtime treat this
-	/// embedded copy as the same type as the one in the database's type library. Changing any of
-	/// them breaks type equivalence across assemblies. Member values are passed across COM as plain
-	/// integers and must stay equal to the type library's numbers.
+	/// Member values are passed across COM as plain integers and must stay equal to the type library's numbers.
 	/// </summary>
-	[System.Runtime.InteropServices.TypeIdentifierAttribute("9c06fd0c-0d04-11d2-bc7d-00e0290e1347", "Eltelix.PIA.RE7.BBInterfaces.EStaticTable" +
-		"Numbers")]
 	[System.Runtime.InteropServices.GuidAttribute("1744D7C7-C04C-11D2-BD15-00E0290E1347")]
 	public enum EStaticTableNumbers
 	{

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 namespace Eltelix.PIA.RE7.BBInterfaces
 {
     [Guid("62F76716-3EA5-11D2-BCB1-00E0290E1347")]
-    [TypeIdentifier("9c06fd0c-0d04-11d2-bc7d-00e0290e1347", "Eltelix.PIA.RE7.BBInterfaces.bbSearchTypes")]
     public enum bbSearchTypes
     {
         /// <summary>
@@ -46,6 +45,7 @@ namespace Eltelix.PIA.RE7.BBInterfaces
         SEARCH_CPITEM,
         SEARCH_MESSAGE,
         SEARCH_SMSINBOUNDKEY,
-        SEARCH_GIVINGSCORE
+        SEARCH_GIVINGSCORE,
+        INCLUDE_NON_CONSTITUENTS
     }
 }

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 
 namespace Eltelix.PIA.RE7.ConstitData
 {
-    [TypeIdentifier("ba073b9c-48ef-11d2-bcd3-00e0290e133d", "Eltelix.PIA.RE7.ConstitData.TopViewFilter_Education2")]
     [Guid("69C5AF72-439B-4911-9372-E2DCFC6E824D")]
     public enum TopViewFilter_Education2
     {

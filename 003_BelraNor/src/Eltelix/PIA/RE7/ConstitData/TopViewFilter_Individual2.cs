@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 
 namespace Eltelix.PIA.RE7.ConstitData
 {
-    [TypeIdentifier("ba073b9c-48ef-11d2-bcd3-00e0290e133d", "Eltelix.PIA.RE7.ConstitData.TopViewFilter_Individual2")]
     [Guid("096B64D2-272C-4289-B897-274F360D823E")]
     public enum TopViewFilter_Individual2
     {

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 
 namespace Eltelix.PIA.RE7.ConstitData
 {
-    [TypeIdentifier("ba073b9c-48ef-11d2-bcd3-00e0290e133d", "Eltelix.PIA.RE7.ConstitData.TopViewFilter_Organization2")]
     [Guid("FF972A20-95CE-4A78-86BD-AE73CFEF3AD4")]
     public enum TopViewFilter_Organization2
     {

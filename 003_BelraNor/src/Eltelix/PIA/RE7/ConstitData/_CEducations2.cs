@@ -12,7 +12,6 @@ namespace Eltelix.PIA.RE7.ConstitData
     /// type library or late-bound calls hit the wrong member.
     /// </summary>
     [ComImport]
-    [TypeIdentifier]
     [DefaultMember("Item")]
     [Guid("E250FC82-0D13-42BE-9874-5D359145C29B")]
     public interface _CEducations2 : IEnumerable

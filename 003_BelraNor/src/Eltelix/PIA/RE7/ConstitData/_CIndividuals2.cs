@@ -14,7 +14,6 @@ namespace Eltelix.PIA.RE7.ConstitData
     [ComImport]
     [Guid("7550E635-C2D0-4A71-936B-0CC83387A991")]
     [DefaultMember("Item")]
-    [TypeIdentifier]
     public interface _CIndividuals2 : IEnumerable
     {
         /// <summary>

@@ -14,7 +14,6 @@ namespace Eltelix.PIA.RE7.ConstitData
     [ComImport]
     [DefaultMember("Item")]
     [Guid("F542CAB4-FE18-4892-B674-4A985E291155")]
-    [TypeIdentifier]
     public interface _COrganizations2 : IEnumerable
     {
         /// <summary>

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 namespace Eltelix.PIA.RE7.RELibB
 {
     [Guid("E543770E-4B9A-11D4-80B5-00B0D0119B1C")]
-    [TypeIdentifier("ebbc3ef9-33af-11d2-bca2-00e0290e1347", "Eltelix.PIA.RE7.RELibB.EGENINFOFields")]
     public enum EGENINFOFields
     {
         /// <summary>

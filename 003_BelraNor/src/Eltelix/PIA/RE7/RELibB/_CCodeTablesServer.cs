@@ -10,7 +10,6 @@ namespace Eltelix.PIA.RE7.RELibB
     /// Init must come before any other call.
     /// </summary>
     [ComImport]
-    [TypeIdentifier]
     [Guid("E5437709-4B9A-11D4-80B5-00B0D0119B1C")]
     public interface _CCodeTablesServer
     {
@@ -22,11 +21,11 @@ namespace Eltelix.PIA.RE7.RELibB
 
         /// <summary>
         /// bActiveOnly is passed by reference and defaults to true; the result arrives as a VARIANT
-        /// and must be cast by the caller.
+        /// array, which the caller receives as dynamic.
         /// </summary>
         [DispId(0x60030015)]
         [return: MarshalAs(UnmanagedType.Struct)]
-        object CodeTableGetDataArray([In] ECodeTableNumbers lTableNumber, [Optional] [DefaultParameterValue(false)] [In] bool bUseShort, [DefaultParameterValue(true)] [Optional] [In] [Out] ref bool bActiveOnly);
+        dynamic CodeTableGetDataArray([In] ECodeTableNumbers lTableNumber, [Optional] [DefaultParameterValue(false)] [In] bool bUseShort, [DefaultParameterValue(true)] [Optional] [In] [Out] ref bool bActiveOnly);
 
         /// <summary>
         /// Returns a VARIANT array for the given static table, so the caller must cast the result.
