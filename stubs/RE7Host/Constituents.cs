@@ -503,7 +503,7 @@ namespace Eltelix.PIA.RE7.ConstitData
     {
         static readonly Field[] fields =
         {
-            new Field(6, "ID", Kind.Int), new Field(2, "CONSTIT_ID", Kind.Int), new Field(13, "RELATION_ID", Kind.Int),
+            new Field(6, "ID", Kind.Int), new Field(2, "CONSTIT_ID", Kind.Int), new Field(13, "RELATION_ID", Kind.Int, "0"),
             new Field(12, "RELATION_CODE", ECodeTableNumbers.tbnumRelationships), new Field(11, "RECIP_RELATION_CODE", ECodeTableNumbers.tbnumRelationships),
             new Field(14, "SEQUENCE", Kind.Int), new Field(16, "IS_SPOUSE", Kind.Bool), new Field(17, "IS_HEADOFHOUSEHOLD", Kind.Bool),
             new Field(71, "CONSTIT_ADDRESS_ID", Kind.Int), new Field(59, "FIRST_NAME"), new Field(61, "LAST_NAME"),
