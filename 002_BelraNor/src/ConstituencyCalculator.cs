@@ -106,12 +106,12 @@ namespace BelraNor
 			if (isIncomingStudent || isStudent || isPastStudent || isAlumni)
 			{
 				// Past students and alumni always qualify; others only in Constituent mode, or
-				// under as-of-graduation timing with a graduating grade.
+				// when timed at promotion to the graduating grade and in that grade.
 				if (parameters.StudentSettings.ConstituentMode == Settings.ConstituentMode.Constituent || isPastStudent || isAlumni)
 				{
 					isConstituent = true;
 				}
-				else if (parameters.StudentSettings.ConstituentTimingMode == Settings.ConstituentTimingMode.AsOfGraduation && parameters.GraduatingGradeLevels.Any(g => string.Equals(parameters.User.StudentInfo.GradeLevelDescription, g.ToString(), StringComparison.OrdinalIgnoreCase)))
+				else if (parameters.StudentSettings.ConstituentTimingMode == Settings.ConstituentTimingMode.PromotionToTwelfthGrade && parameters.GraduatingGradeLevels.Any(g => string.Equals(parameters.User.StudentInfo.GradeLevelDescription, g.ToString(), StringComparison.OrdinalIgnoreCase)))
 				{
 					isConstituent = true;
 				}

@@ -142,7 +142,7 @@ namespace BelraNor
             {
                 value = value.ToUpper(CultureInfo.CurrentCulture);
             }
-            else if(casing == CapitalizationMethod.TitleCase)
+            else if(casing == CapitalizationMethod.ProperCapitalization)
             {
                 // Each run of word characters counts as one word, so apostrophes and hyphens split
                 // words: "o'brien-SMITH" becomes "O'Brien-Smith".

@@ -32,6 +32,7 @@ namespace BelraNor
         static IBBShellHost _REHost;
 
         static Eltelix.PIA.RE7.BBInterfaces.IBBSessionContext sessionContext;
+        private static RE7DataObjects.FieldFormatter fieldFormatter;
         static Boolean? phonesTiedToAddresses;
         static Boolean? isHosted;
         #endregion
@@ -43,6 +44,11 @@ namespace BelraNor
             {
                 return CommonData.ProductName;
             }
+        }
+
+        static internal String PluginDisplayName
+        {
+            get { return ProductName; }
         }
 
         /// <summary>
@@ -248,7 +254,7 @@ namespace BelraNor
                         if (CommonCode != null)
                         {
                             CommonCode.CloseDown();
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(CommonCode);
+                            RE7DataObjects.ComObject.Release(CommonCode);
                         }
                     }
                 }
@@ -382,7 +388,7 @@ namespace BelraNor
                 if (CDBTextStreams != null)
                 {
                     CDBTextStreams.CloseDown();
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(CDBTextStreams);
+                    RE7DataObjects.ComObject.Release(CDBTextStreams);
                 }
             }
         }
@@ -405,7 +411,7 @@ namespace BelraNor
                 IntegrationManager.ClearCache();
                 ReleaseLock();
 
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(sessionContext);
+                RE7DataObjects.ComObject.Release(sessionContext);
                 sessionContext = null;
             }
         }

@@ -105,9 +105,9 @@ namespace BelraNor
 
 			public void Load(IBBSessionContext sc, String streamName, bool createStream = false)
 			{
-				// Creates the host's text-stream COM object by its class id. Every object created
+				// Creates the host's text-stream COM object. Every object created
 				// here is released in Dispose.
-				textStreams = (CDBTextStreams)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("6A9A2ED5-6C67-4F96-83F4-999ED204A70A")));
+				textStreams = new CDBTextStreams();
 				textStreams.Init(sc);
 
 				if (textStreams.Exists(streamName) || createStream)
@@ -160,7 +160,7 @@ namespace BelraNor
 					if (stream != null)
 					{
 						stream.Close();
-						Marshal.ReleaseComObject(stream);
+						RE7DataObjects.ComObject.Release(stream);
 					}
 				}
 				return result.ToString();
@@ -183,13 +183,13 @@ namespace BelraNor
 				if (textStream != null)
 				{
 					this.textStream.CloseDown();
-					Marshal.ReleaseComObject(this.textStream);
+					RE7DataObjects.ComObject.Release(this.textStream);
 					this.textStream = null;
 				}
 				if (textStreams != null)
 				{
 					this.textStreams.CloseDown();
-					Marshal.ReleaseComObject(this.textStreams);
+					RE7DataObjects.ComObject.Release(this.textStreams);
 					this.textStreams = null;
 				}
 				disposed = true;

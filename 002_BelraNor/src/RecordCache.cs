@@ -17,6 +17,8 @@ namespace BelraNor
         /// </summary>
         private IBBSessionContext _sessionContext;
 
+        FieldFormatter _fieldFormatter;
+
         /// <summary>
         /// The cache of RE7 records by ID.
         /// </summary>

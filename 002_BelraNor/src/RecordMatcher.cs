@@ -219,7 +219,7 @@ namespace BelraNor
 					}
          
 					var whInfo = whInfoCache.GetRecordInformation(user);
-					List<IViewRecord> possibleMatches = null;
+					IList<IViewRecord> possibleMatches = null;
 					foreach (var record in consideredMatches)
 					{
 						// Scores add up across stages, so the later stages use higher continue

@@ -8,6 +8,7 @@ using BelraNor.RE7DataObjects;
 using BelraNor.RE7DataObjects.Contracts;
 using BelraNor.Settings;
 using clBLL.nSync;
+using Phone = clBLL.nUserManagement.Phone;
 
 namespace BelraNor
 {
@@ -295,7 +296,7 @@ namespace BelraNor
 
             // An unspecified WH gender never clears a gender already set in RE.
             Gender userGender = user.GetGender();
-            if (userGender != Gender.Unspecified)
+            if (userGender != Gender.Other)
                 record.Gender = userGender;
 
             record.Ethnicity = user.Ethnicity;
@@ -1362,7 +1363,7 @@ namespace BelraNor
                 foreach (RelationshipSync relationSync in whRelations)
                 {
                     IIndividualRelation relation = null;
-                    Gender relationGender = Gender.Unspecified;
+                    Gender relationGender = Gender.Other;
 
                     IRecordSummary recordSummary;
 
@@ -1461,7 +1462,7 @@ namespace BelraNor
                 }
                 else
                 {
-                    Gender spouseGender = Gender.Unspecified;
+                    Gender spouseGender = Gender.Other;
                     wasSpouse = GetRelationFromRecordID(existingSpouse.RelationID, ref spouseGender, sessionContext);
                 }
 

@@ -1,6 +1,6 @@
 using System;
 using clBLL.nSync;
-using clEnum.cEnum;
+using static clEnum.cEnum;
 
 namespace BelraNor
 {

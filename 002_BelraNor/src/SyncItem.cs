@@ -361,6 +361,15 @@ namespace BelraNor
 
         public IRecord ExistingRecord 
         {
+            // A linked item loads its record read-only on first use, for the comparison.
+            get
+            {
+                if (_existingRecord == null && _existingRecordId.HasValue && SessionContext != null)
+                {
+                    ExistingRecord = new Record(SessionContext, _existingRecordId.Value, true);
+                }
+                return _existingRecord;
+            }
             // Setting the existing record also sets the linked flag, so assigning null unlinks the
             // item.
             private set

@@ -135,10 +135,10 @@ namespace BelraNor
                     if (integrationStatus != null)
                     {
                         // A body that parses but has no true "enabled" value leaves the status at
-                        // NotEnabled unless "installed" is present.
+                        // NotEnabled unless "installed" is present and false.
                         if (integrationStatus.ContainsKey("enabled") && bool.Parse(integrationStatus["enabled"].ToString()))
                             _return = ConnectionStatus.Ready;
-                        else if (integrationStatus.ContainsKey("installed") && !bool.Parse(integrationStatus["enabled"].ToString()))
+                        else if (integrationStatus.ContainsKey("installed") && !bool.Parse(integrationStatus["installed"].ToString()))
                             _return = ConnectionStatus.NotInstalled;
                     }
                 }

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using clBLL.nSync;
-using clEnum.cEnum;
+using static clEnum.cEnum;
 using BelraNor.RE7DataObjects.Contracts;
 
 namespace BelraNor
@@ -19,9 +19,9 @@ namespace BelraNor
 				else if (string.Equals(user.gender, "f", StringComparison.OrdinalIgnoreCase))
 					gender = Gender.Female;
 				else if (string.Equals(user.gender, "o", StringComparison.OrdinalIgnoreCase))
-					gender = Gender.NotSpecified;
+					gender = Gender.Unknown;
 				else if (string.Equals(user.gender, "n", StringComparison.OrdinalIgnoreCase))
-					gender = Gender.PreferNotToSay;
+					gender = Gender.Unknown;
 			}
 
 			return gender;

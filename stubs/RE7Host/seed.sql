@@ -47,6 +47,7 @@ INSERT INTO TABLEENTRIES (TABLEENTRIESID, CODETABLESID, LONGDESCRIPTION, SHORTDE
   (20, 5014, 'Home', NULL, 1), (21, 5014, 'Business/College', NULL, 1), (22, 5014, 'Wireless', NULL, 1), (23, 5014, 'Home 2', NULL, 1),
   (24, 5014, 'Dorm', NULL, 1), (25, 5014, 'Home Fax', NULL, 2), (26, 5014, 'Business Fax', NULL, 2), (27, 5014, 'Summer', NULL, 1),
   (28, 5014, 'Winter', NULL, 1), (29, 5014, 'Email', NULL, 3), (30, 5014, 'Web address', NULL, 4), (31, 5014, 'CC Email', NULL, 3),
+  (32, 5014, 'Pager', NULL, 1),
   (40, 5049, 'Massachusetts', 'MA', NULL), (41, 5049, 'New York', 'NY', NULL), (42, 5049, 'California', 'CA', NULL),
   (50, 5013, 'Mr.', NULL, NULL), (51, 5013, 'Mrs.', NULL, NULL), (52, 5013, 'Ms.', NULL, NULL), (53, 5013, 'Dr.', NULL, NULL),
   (55, 5012, 'Jr.', NULL, NULL), (56, 5012, 'Sr.', NULL, NULL), (57, 5012, 'III', NULL, NULL),

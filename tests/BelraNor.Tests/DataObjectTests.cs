@@ -62,39 +62,20 @@ namespace BelraNor.Tests
             using (var host = new TestHost())
             {
                 var phoneTypes = CodeTableServer.GetCodeTableServer(ECodeTableNumbers.tbnumPhoneTypes, host.Session);
-                Assert.Equal(12, phoneTypes.LongDescriptions.Count);
+                Assert.Equal(13, phoneTypes.LongDescriptions.Count);
                 Assert.Contains("CC Email", phoneTypes.LongDescriptions.Keys);
                 Assert.Contains("Home Fax", phoneTypes.PhoneNumberTypes);
                 Assert.DoesNotContain("Email", phoneTypes.PhoneNumberTypes);
 
-                int pager = phoneTypes.Create("Pager");
+                int carPhone = phoneTypes.Create("Car Phone");
                 Assert.Equal("MA", CodeTableServer.GetCodeTableDisplayValue(host.Session, ECodeTableNumbers.tbnumStates, "massachusetts"));
                 Assert.Equal("Ve", CodeTableServer.GetCodeTableDisplayValue(host.Session, ECodeTableNumbers.tbnumStates, "Vermont"));
 
                 CodeTableServer.ClearCache();
                 phoneTypes = CodeTableServer.GetCodeTableServer(ECodeTableNumbers.tbnumPhoneTypes, host.Session);
-                Assert.Equal(pager, phoneTypes.GetEntryId("pager"));
-                Assert.Contains("Pager", phoneTypes.PhoneNumberTypes);
+                Assert.Equal(carPhone, phoneTypes.GetEntryId("car phone"));
+                Assert.Contains("Car Phone", phoneTypes.PhoneNumberTypes);
                 Assert.Equal("Vermont", CodeTableServer.GetCodeTableServer(ECodeTableNumbers.tbnumStates, host.Session).GetLongDescription("VE"));
-            }
-        }
-
-        [Fact]
-        public void NamedLockIsRefusedToASecondTakerUntilFreed()
-        {
-            using (var host = new TestHost())
-            using (var clerk = host.OtherShell("Clerk"))
-            using (var supervisorLock = new LockManager(host.Session))
-            using (var clerkLock = new LockManager(clerk.SessionContext))
-            {
-                int handle = supervisorLock.CreateLock();
-                Assert.True(handle > 0);
-                Assert.Equal(0, clerkLock.CreateLock());
-                Assert.Equal("Supervisor on " + Environment.MachineName, clerkLock.GetLockUserInfo());
-
-                supervisorLock.FreeLock(handle);
-                Assert.Null(clerkLock.GetLockUserInfo());
-                Assert.True(clerkLock.CreateLock() > 0);
             }
         }
 

@@ -171,9 +171,9 @@ namespace BelraNor.Shell
             {
                 gateway = new TorbeRaGateway(connectionSettings.TorbeRaUserName, connectionSettings.TorbeRaPasswordDecrypted, connectionSettings.TorbeRaURLAsString);
                 TorbeRaGateway.ConnectionStatus status = gateway.ValidateConnection();
-                // Any status other than Success shows a reason and returns before revisions run or
+                // Any status other than Ready shows a reason and returns before revisions run or
                 // any page is loaded.
-                if (status != TorbeRaGateway.ConnectionStatus.Success)
+                if (status != TorbeRaGateway.ConnectionStatus.Ready)
                 {
                     NoConnection.Visibility = Visibility.Visible;
 

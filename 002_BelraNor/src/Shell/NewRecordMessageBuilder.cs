@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using clBLL.nSync;
-using clEnum.cEnum;
+using static clEnum.cEnum;
 
 namespace BelraNor.Shell
 {

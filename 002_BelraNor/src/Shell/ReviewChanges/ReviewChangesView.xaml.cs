@@ -419,7 +419,7 @@ namespace BelraNor.Shell.ReviewChanges
                 IntegrationManager.OnProgress += loadDataWorker_OnProgress;
                 // Per-record failures come back as a list. A thrown exception is only logged, and
                 // errorMessage then ends up null.
-                exceptions = IntegrationManager.ProcessRecords(backgroundProcessing: true);
+                exceptions = IntegrationManager.ProcessRecords(saveSyncDate: true);
             }
             catch (Exception ex)
             {

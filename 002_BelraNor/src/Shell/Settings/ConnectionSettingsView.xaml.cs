@@ -42,7 +42,7 @@ namespace BelraNor.Shell.Settings
                     // any other status leaves the stored stage unchanged.
                     result = ValidateConnection(connstuff);
 
-                    if (result == TorbeRaGateway.ConnectionStatus.OK)
+                    if (result == TorbeRaGateway.ConnectionStatus.Ready)
                     {
                         // The processing option is written to the remote side before the local
                         // save, so a failing local Save can leave the two out of step.
@@ -54,7 +54,7 @@ namespace BelraNor.Shell.Settings
 
                 }
 
-                if (result != TorbeRaGateway.ConnectionStatus.OK)
+                if (result != TorbeRaGateway.ConnectionStatus.Ready)
                 {
                     string msg = null;
                     switch (result)

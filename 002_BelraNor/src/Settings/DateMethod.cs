@@ -1,0 +1,11 @@
+namespace BelraNor.Settings
+{
+    /// <summary>
+    /// Which date ends a constituent code.
+    /// </summary>
+    public enum DateMethod
+    {
+        LastDayOfFiscalYear,
+        LastDayOfAcademicYear
+    }
+}
