@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using clDAL;
 using clBLL.nSync;
-using BelraNor.PageLogic;
 using BelraNor.Shell.ReviewChanges;
 using BelraNorBase;
 
@@ -46,7 +45,7 @@ namespace BelraNor.Shell
 
         private void RemoveLinks(object sender, RoutedEventArgs e)
         {
-            Settings.ConnectionSettings cs = PluginMain.ConnectionSettings;
+            BelraNor.Settings.ConnectionSettings cs = PluginMain.ConnectionSettings;
 
             var gateway = new TorbeRaGateway(cs.TorbeRaUserName, cs.TorbeRaPasswordDecrypted,
                 cs.TorbeRaURLAsString);
@@ -56,7 +55,7 @@ namespace BelraNor.Shell
             gateway.SaveLastChangeSetId(PluginMain.ChangeSetIndex.ChangeSets.OrderByDescending(r => r.ChangeDate).Select(r => r.ID).FirstOrDefault());
 
             // Removed links are queued as unconfirmed records only once setup is complete.
-            if (cs.ConfigurationStage == Settings.ConfigurationStage.SetupComplete)
+            if (cs.ConfigurationStage == BelraNor.Settings.ConfigurationStage.SetupComplete)
             {
                 List<UnconfirmedRecord> existingUnconfirmedLinkList = PluginMain.UnconfirmedRecords.RecordList;
                 // IDs already in the unconfirmed list are skipped, so running this again adds no
@@ -75,7 +74,7 @@ namespace BelraNor.Shell
         private void KeepLinks(object sender, RoutedEventArgs e)
         {
             Guid changeSetIDToSave = PluginMain.ChangeSetIndex.ChangeSets.OrderByDescending(r => r.ChangeDate).Select(r => r.ID).FirstOrDefault();
-            Settings.ConnectionSettings cs = PluginMain.ConnectionSettings;
+            BelraNor.Settings.ConnectionSettings cs = PluginMain.ConnectionSettings;
 
             var gateway = new TorbeRaGateway(cs.TorbeRaUserName, cs.TorbeRaPasswordDecrypted,
                 cs.TorbeRaURLAsString);

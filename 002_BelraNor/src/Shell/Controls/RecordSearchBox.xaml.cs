@@ -1,19 +1,28 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using BelraNor.RE7DataObjects.Contracts;
 
 namespace BelraNor.Shell.Controls
 {
     /// <summary>
-    /// Carries the ID of the constituent record picked in the search.
+    /// Carries the ID and the view of the constituent record picked in the search.
     /// </summary>
     public class RecordSelectedEventArgs : EventArgs
     {
-        public RecordSelectedEventArgs(int ID)
+        private IViewRecord record;
+
+        public RecordSelectedEventArgs(int ID, IViewRecord record)
         {
             RecordID = ID;
+            this.record = record;
         }
         public int RecordID { get; set; }
+
+        public IViewRecord Record
+        {
+            get { return record; }
+        }
     }
     /// <summary>
     /// Interaction logic for RecordSearchBox.xaml
@@ -40,7 +49,7 @@ namespace BelraNor.Shell.Controls
             // subscribers unnotified.
             if (ID > 0)
             {
-                RecordSelectedEventArgs newEventArgs = new RecordSelectedEventArgs(ID);
+                RecordSelectedEventArgs newEventArgs = new RecordSelectedEventArgs(ID, RE7DataObjects.ViewRecord.LoadRecord(PluginMain.SessionContext, ID, PluginMain.FieldFormatter));
                 OnRecordSelected(this, newEventArgs);
             }
         }

@@ -80,8 +80,8 @@ namespace BelraNor.Shell.Matching
             {
                 {Gender.Male, new Tuple<string, string>("he", "has")},
                 {Gender.Female, new Tuple<string, string>("she", "has")},
-                {Gender.NotRecorded, new Tuple<string, string>("they", "have")},
-                {Gender.NotApplicable, new Tuple<string, string>("they", "have")},
+                {Gender.Unknown, new Tuple<string, string>("they", "have")},
+                {Gender.Other, new Tuple<string, string>("they", "have")},
             };
 
 
@@ -917,7 +917,7 @@ namespace BelraNor.Shell.Matching
             {
                 PluginMain.ConnectionSettings.LastSyncDate = IntegrationManager.LastSyncDate;
             }
-            PluginMain.ConnectionSettings.ConfigurationStage = Settings.ConfigurationStage.SetupComplete;
+            PluginMain.ConnectionSettings.ConfigurationStage = BelraNor.Settings.ConfigurationStage.SetupComplete;
             PluginMain.ConnectionSettings.Save(PluginMain.SessionContext);
 
             // A selection counts as processed unless its TorbeRaID is still among the unconfirmed

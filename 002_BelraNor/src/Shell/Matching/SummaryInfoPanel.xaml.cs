@@ -151,7 +151,7 @@ namespace BelraNor.Shell.Matching
                     field.Style = null;
                     SetStyle(label, (Style)FindResource("ContactType"));
                     // Matching values are hidden unless every field was asked for.
-                    field.Visibility = MatchComparisonMethod == MatchComparisonMethod.AllMatchData
+                    field.Visibility = MatchComparisonMethod == MatchComparisonMethod.AllData
                                            ? Visibility.Visible
                                            : Visibility.Collapsed;
                     break;
@@ -241,5 +241,24 @@ namespace BelraNor.Shell.Matching
         }
 
         public event Select OnSelect;
+
+        /// <summary>
+        /// Opens the record the panel shows: the school user's profile, or the host record's form.
+        /// </summary>
+        private void OpenSummaryRecordCommand_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (ViewModel.WHSourceObject != null)
+            {
+                System.Diagnostics.Process.Start(ViewModel.WHSourceObject.ProfileUrl);
+            }
+            else
+            {
+                using (var record = new RE7DataObjects.Record(PluginMain.SessionContext, ViewModel.ID))
+                {
+                    record.ShowForm();
+                }
+            }
+            e.Handled = true;
+        }
     }
 }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BelraNor.RE7DataObjects;
 using BelraNor.Settings;
-using BelraNor.Settings.FieldMapping;
-using BelraNor.Utilities;
 
 namespace BelraNor.Shell.ReviewChanges
 {

@@ -2,7 +2,6 @@ using Eltelix.PIA.RE7.BBInterfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WatchGuard;
 using BelraNor.Settings;
 
 namespace BelraNor.Shell.Settings

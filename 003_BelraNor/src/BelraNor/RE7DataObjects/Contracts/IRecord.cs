@@ -69,5 +69,6 @@ namespace BelraNor.RE7DataObjects.Contracts
 
         void SetAsIndividual();
         void SetAsOrganization();
+        void ShowForm();
     }
 }
