@@ -495,8 +495,8 @@ namespace Eltelix.PIA.RE7.ConstitData
     }
 
     /// <summary>
-    /// A relation between two individuals. The host keeps the reciprocal relation in step, and the
-    /// spouse link of both records.
+    /// A relation between two individuals. A spouse relation is shared: the host keeps its
+    /// reciprocal on the other record in step, and the spouse link of both records.
     /// </summary>
     [ProgId("ConstitData7.CIndividual2")]
     public class CIndividual2 : HostObject
@@ -525,17 +525,18 @@ namespace Eltelix.PIA.RE7.ConstitData
         public override void Save()
         {
             base.Save();
+            if (Convert.ToInt32(Get("IS_SPOUSE") ?? 0) == 0)
+            {
+                return;
+            }
             var reciprocal = new Dictionary<string, object>
             {
                 { "CONSTIT_ID", Get("RELATION_ID") }, { "RELATION_ID", Get("CONSTIT_ID") }, { "RELATION_CODE", Get("RECIP_RELATION_CODE") },
-                { "RECIP_RELATION_CODE", Get("RELATION_CODE") }, { "IS_SPOUSE", Get("IS_SPOUSE") ?? 0 }, { "RECIPROCAL_ID", RowId },
+                { "RECIP_RELATION_CODE", Get("RELATION_CODE") }, { "IS_SPOUSE", -1 }, { "RECIPROCAL_ID", RowId },
             };
             int reciprocalId = Store.Save(TableName, Key, Convert.ToInt32(Store.Scalar("SELECT RECIPROCAL_ID FROM CONSTIT_RELATIONSHIPS WHERE ID = @p0", RowId) ?? 0), reciprocal);
             Store.Execute("UPDATE CONSTIT_RELATIONSHIPS SET RECIPROCAL_ID = @p0 WHERE ID = @p1", reciprocalId, RowId);
-            if (Convert.ToInt32(Get("IS_SPOUSE") ?? 0) != 0)
-            {
-                Store.Execute("UPDATE RECORDS SET SPOUSE_ID = @p1 WHERE ID = @p0; UPDATE RECORDS SET SPOUSE_ID = @p0 WHERE ID = @p1", Get("CONSTIT_ID"), Get("RELATION_ID"));
-            }
+            Store.Execute("UPDATE RECORDS SET SPOUSE_ID = @p1 WHERE ID = @p0; UPDATE RECORDS SET SPOUSE_ID = @p0 WHERE ID = @p1", Get("CONSTIT_ID"), Get("RELATION_ID"));
         }
 
         public override void Delete()
