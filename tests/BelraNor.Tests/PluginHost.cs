@@ -53,21 +53,17 @@ namespace BelraNor.Tests
     }
 
     /// <summary>
-    /// The stand-in school platform, started on the port App.config names, from a copy of its
-    /// sample data changed as a test needs.
+    /// A stand-in server, started on the port App.config names for it.
     /// </summary>
-    sealed class SchoolServer : IDisposable
+    sealed class StandInServer : IDisposable
     {
         readonly Process process;
-        readonly string dataFile = Path.GetTempFileName();
+        readonly string dataFile;
 
-        public SchoolServer(Action<JObject> change = null)
+        StandInServer(string program, string arguments, string dataFile = null)
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            var data = JObject.Parse(File.ReadAllText(Path.Combine(folder, "data.json")));
-            change?.Invoke(data);
-            File.WriteAllText(dataFile, data.ToString());
-            process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" 18470 \"{1}\"", Path.Combine(folder, "TorbeRaServer.exe"), dataFile))
+            this.dataFile = dataFile;
+            process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", Path.Combine(Folder, program), arguments))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -91,6 +87,28 @@ namespace BelraNor.Tests
             listening.WaitOne(10000);
         }
 
+        static string Folder { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+
+        /// <summary>
+        /// The school platform, from a copy of its sample data changed as a test needs.
+        /// </summary>
+        public static StandInServer School(Action<JObject> change = null)
+        {
+            var data = JObject.Parse(File.ReadAllText(Path.Combine(Folder, "data.json")));
+            change?.Invoke(data);
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, data.ToString());
+            return new StandInServer("TorbeRaServer.exe", "18470 \"" + file + "\"", file);
+        }
+
+        /// <summary>
+        /// The update service, offering the given version.
+        /// </summary>
+        public static StandInServer Updates(string version)
+        {
+            return new StandInServer("UpdateService.exe", "18471 " + version + " \"" + Path.Combine(Folder, "package") + "\"");
+        }
+
         /// <summary>
         /// What the server printed, such as the errors the plug-in logged with it.
         /// </summary>
@@ -100,7 +118,10 @@ namespace BelraNor.Tests
         {
             process.Kill();
             process.WaitForExit();
-            File.Delete(dataFile);
+            if (dataFile != null)
+            {
+                File.Delete(dataFile);
+            }
         }
     }
 }

@@ -105,7 +105,7 @@ namespace BelraNor.Tests
         [Fact]
         public void RevisionsRunOnceEachUpToTheLatest()
         {
-            using (var server = new SchoolServer(data => data["UseLegacyBusinessProcessing"] = true))
+            using (var server = StandInServer.School(data => data["UseLegacyBusinessProcessing"] = true))
             using (var plugin = new PluginHost())
             {
                 plugin.Connect();
@@ -140,16 +140,16 @@ namespace BelraNor.Tests
         {
             using (var plugin = new PluginHost())
             {
-                using (new SchoolServer())
+                using (StandInServer.School())
                 {
                     Assert.Equal(TorbeRaGateway.ConnectionStatus.Ready, new TorbeRaGateway("sync.plugin", "Harbor-Lights-42", null).ValidateConnection());
                     Assert.Equal(TorbeRaGateway.ConnectionStatus.NoLoginContext, new TorbeRaGateway("sync.plugin", "wrong", null).ValidateConnection());
                 }
-                using (new SchoolServer(data => data["Integration"]["enabled"] = false))
+                using (StandInServer.School(data => data["Integration"]["enabled"] = false))
                 {
                     Assert.Equal(TorbeRaGateway.ConnectionStatus.NotEnabled, new TorbeRaGateway("sync.plugin", "Harbor-Lights-42", null).ValidateConnection());
                 }
-                using (new SchoolServer(data => { data["Integration"]["enabled"] = false; data["Integration"]["installed"] = false; }))
+                using (StandInServer.School(data => { data["Integration"]["enabled"] = false; data["Integration"]["installed"] = false; }))
                 {
                     Assert.Equal(TorbeRaGateway.ConnectionStatus.NotInstalled, new TorbeRaGateway("sync.plugin", "Harbor-Lights-42", null).ValidateConnection());
                 }
@@ -184,7 +184,7 @@ namespace BelraNor.Tests
         [Fact]
         public void ErrorsAreReportedToTheSchoolPlatform()
         {
-            using (var server = new SchoolServer())
+            using (var server = StandInServer.School())
             using (var plugin = new PluginHost())
             {
                 plugin.Connect();

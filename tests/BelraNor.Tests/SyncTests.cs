@@ -50,7 +50,7 @@ namespace BelraNor.Tests
         [Fact]
         public void FirstDownloadTakesAllUsersOfTheChosenRolesThenOnlyChangedOnes()
         {
-            using (new SchoolServer(data => User(data, 101)["AuditDate"] = DateTime.Now.AddHours(-1)))
+            using (StandInServer.School(data => User(data, 101)["AuditDate"] = DateTime.Now.AddHours(-1)))
             using (var plugin = new PluginHost())
             {
                 plugin.Connect();
@@ -68,7 +68,7 @@ namespace BelraNor.Tests
         [Fact]
         public void MatchingFindsLinksNameMatchesSeveralCandidatesAndNone()
         {
-            using (var server = new SchoolServer(data => User(data, 101)["vendor_external_id"] = "RECORDS-5"))
+            using (var server = StandInServer.School(data => User(data, 101)["vendor_external_id"] = "RECORDS-5"))
             using (var plugin = new PluginHost())
             {
                 plugin.Connect();
@@ -112,7 +112,7 @@ namespace BelraNor.Tests
         [Fact]
         public void ConfirmedMatchesBecomeHostRecordsLinkedOnThePlatform()
         {
-            using (new SchoolServer())
+            using (StandInServer.School())
             using (var plugin = new PluginHost())
             {
                 plugin.Connect();
@@ -139,7 +139,7 @@ namespace BelraNor.Tests
         [Fact]
         public void ReviewShowsNewAndUpdatedRecordsAndApplyingSavesAChangeSet()
         {
-            using (new SchoolServer(data =>
+            using (StandInServer.School(data =>
             {
                 foreach (var id in new[] { 101, 102, 105 })
                 {
@@ -187,7 +187,7 @@ namespace BelraNor.Tests
         [Fact]
         public void RestoredDatabaseIsDetectedAndLinksMadeSinceAreRemovedOrKept()
         {
-            using (new SchoolServer(data =>
+            using (StandInServer.School(data =>
             {
                 data["LastChangeSetId"] = Guid.NewGuid();
                 User(data, 101)["vendor_external_id"] = "RECORDS-1";
@@ -213,7 +213,7 @@ namespace BelraNor.Tests
         [Fact]
         public void ChangedRolesAndUnlinkedSpousesBecomeCandidatesForMatching()
         {
-            using (new SchoolServer(data => User(data, 102)["vendor_external_id"] = "RECORDS-1"))
+            using (StandInServer.School(data => User(data, 102)["vendor_external_id"] = "RECORDS-1"))
             using (var plugin = new PluginHost())
             {
                 plugin.Connect();
@@ -238,7 +238,7 @@ namespace BelraNor.Tests
         [Fact]
         public void AdvancedSettingsUnlinkARecordReprocessLinkedOnesAndClearChangeSets()
         {
-            using (new SchoolServer(data =>
+            using (StandInServer.School(data =>
             {
                 User(data, 102)["vendor_external_id"] = "RECORDS-5";
                 User(data, 103)["vendor_external_id"] = "RECORDS-6";
@@ -278,7 +278,7 @@ namespace BelraNor.Tests
         [Fact]
         public void BusinessProcessingOptionIsReadAndSaved()
         {
-            using (new SchoolServer(data => data["UseLegacyBusinessProcessing"] = true))
+            using (StandInServer.School(data => data["UseLegacyBusinessProcessing"] = true))
             using (var plugin = new PluginHost())
             {
                 plugin.Connect();
