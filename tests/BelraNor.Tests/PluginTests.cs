@@ -22,8 +22,9 @@ namespace BelraNor.Tests
             {
                 Assert.True(supervisor.Plugin.ValidForSystem());
                 Assert.Equal("BelraNor", supervisor.Plugin.ProductName);
-                Assert.Equal(Path.Combine("resources", "TorbeRaPlugin.htm"), Path.Combine("resources", Path.GetFileName(supervisor.Plugin.DocumentName)));
+                Assert.True(File.Exists(supervisor.Plugin.DocumentName));
                 Assert.Equal("wp_plugin_icon.png", Path.GetFileName(supervisor.Plugin.HeaderImage));
+                Assert.True(File.Exists(supervisor.Plugin.HeaderImage));
             }
             using (var clerk = new PluginHost("Clerk"))
             {
