@@ -156,7 +156,7 @@ namespace BelraNor.RE7DataObjects
                 return;
             }
             var index = ReadStream(sessionContext, StreamNameBase + "ChangeSetIndex");
-            var changeSetIndex = string.IsNullOrEmpty(index) ? new XElement("ChangeSetIndex") : XElement.Parse(index);
+            var changeSetIndex = string.IsNullOrEmpty(index) ? XElement.Parse(Properties.Resources.ConvertHistoryToChangeSetIndex) : XElement.Parse(index);
             foreach (var changeSet in XElement.Parse(history).Elements("PreviousChangeSets").Elements("ChangeSet"))
             {
                 var id = Guid.NewGuid();
