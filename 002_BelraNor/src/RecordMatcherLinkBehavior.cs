@@ -6,7 +6,7 @@ namespace BelraNor
     public enum RecordMatcherLinkBehavior
     {
         None,
-        MatchOnlyLinks,
+        MatchOnlyLinks = None,
         TreatLinkAsAHint,
         TrustLinkCompletely
     }

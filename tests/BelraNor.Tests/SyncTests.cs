@@ -160,6 +160,8 @@ namespace BelraNor.Tests
                 settings.Save(PluginMain.SessionContext);
                 Assert.Equal(5, AddPerson("Daniel", "Carter", new DateTime(1978, 6, 2)));
                 Assert.Equal(6, AddPerson("Robert", "Nguyen"));
+                // Emma has no link: a record of the same name is not hers until a match is confirmed.
+                Assert.Equal(7, AddPerson("Emma", "Carter"));
 
                 var review = new Shell.ReviewChanges.ReviewChangesViewModel();
                 review.Load();
@@ -180,7 +182,7 @@ namespace BelraNor.Tests
                 {
                     Assert.Equal("James", daniel.MiddleName);
                 }
-                Assert.True(SQLHelper.GetRecordsIDFromImportID(PluginMain.SessionContext, "RECORDS-7") > 0);
+                Assert.True(SQLHelper.GetRecordsIDFromImportID(PluginMain.SessionContext, "RECORDS-8") > 0);
             }
         }
     
@@ -195,7 +197,7 @@ namespace BelraNor.Tests
             using (var plugin = new PluginHost())
             {
                 plugin.Connect();
-                PluginMain.ChangeSetIndex.ChangeSets = new List<Shell.ReviewChanges.ChangeSetSummary> { new Shell.ReviewChanges.ChangeSetSummary { ID = Guid.NewGuid(), ChangeDate = DateTime.Now.AddDays(-3) } };
+                // The host holds no change sets yet: it was restored from a backup made before the first.
                 var gateway = Gateway();
                 Assert.False(gateway.ValidateLinks());
 
@@ -203,6 +205,8 @@ namespace BelraNor.Tests
                 gateway.UpdateRepositoryItems(new List<RepositoryItem> { new RepositoryItem { ObjectType = 6, InternalId = 102, ExternalId = "RECORDS-2" } }, DateTime.Now);
                 Assert.Equal(new[] { 102 }, gateway.DeleteInvalidLinks(PluginMain.ConnectionSettings.LastLinkCreationDate));
                 Assert.Equal(new[] { 101 }, gateway.GetLinkedUsers().Select(l => l.ID));
+                gateway.SaveLastChangeSetId(PluginMain.ChangeSetIndex.ChangeSets.OrderByDescending(r => r.ChangeDate).Select(r => r.ID).FirstOrDefault());
+                Assert.True(gateway.ValidateLinks());
 
                 PluginMain.ChangeSetIndex.ChangeSets.Add(new Shell.ReviewChanges.ChangeSetSummary { ID = Guid.NewGuid(), ChangeDate = DateTime.Now.AddDays(-1) });
                 gateway.SaveLastChangeSetId(PluginMain.ChangeSetIndex.ChangeSets.OrderByDescending(r => r.ChangeDate).Select(r => r.ID).FirstOrDefault());
