@@ -20,7 +20,7 @@ namespace BelraNor.Shell.Controls
 
         private static DependencyProperty NumberOfPagesProperty = DependencyProperty.Register("NumberOfPages", typeof(int), typeof(PaginatedDataGrid));
 
-        public static DependencyProperty ItemsPerPageProperty = DependencyProperty.Register("ItemsPerPage", typeof(int), typeof(PaginatedDataGrid));
+        public static DependencyProperty ItemsPerPageProperty = DependencyProperty.Register("ItemsPerPage", typeof(int), typeof(PaginatedDataGrid), new PropertyMetadata(20));
 
         public static DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IList), typeof(PaginatedDataGrid), new PropertyMetadata());
 

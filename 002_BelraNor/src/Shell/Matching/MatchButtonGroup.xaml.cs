@@ -90,7 +90,6 @@ namespace BelraNor.Shell.Matching
                 }
             }
 
-            MainGrid.Width = MainGrid.ColumnDefinitions.Sum(q => q.Width.Value);
             TitleElement.SetValue(Grid.ColumnSpanProperty, MainGrid.ColumnDefinitions.Count);
         }
         /// <summary>
@@ -116,10 +115,10 @@ namespace BelraNor.Shell.Matching
     }
 
     /// <summary>
-    /// Derives from UIElement only so it can sit in the UIElementCollection. It carries data and is
-    /// never shown.
+    /// Derives from FrameworkElement so it can sit in the UIElementCollection and bind its count to
+    /// the page's DataContext. It carries data and is never shown.
     /// </summary>
-    public class MatchButtonGroupInfo : UIElement
+    public class MatchButtonGroupInfo : FrameworkElement
     {
         #region dependency properties
         public static DependencyProperty LabelProperty = DependencyProperty.Register("Label", typeof(string), typeof(MatchButtonGroupInfo));
