@@ -261,6 +261,7 @@ namespace BelraNor.Shell.Matching
                 ViewModel = (MatchRecordsViewModel) e.Result;
                 if (ViewModel != null)
                 {
+                    ViewModel.MatchComparisonMode = SummaryMode.IsChecked == true ? MatchComparisonMethod.DifferentData : MatchComparisonMethod.AllData;
                     SingleMatchButton.InitializeButtons();
                     MultipleMatchButton.InitializeButtons();
                     NoMatchButton.InitializeButtons();
@@ -628,6 +629,12 @@ namespace BelraNor.Shell.Matching
 
         private void ComparisonModeChanged(object sender, System.Windows.RoutedEventArgs e)
         {
+            // The checked radio fires while InitializeComponent runs, before there is a view model;
+            // loadDataWorker_Completed gives the loaded model the mode of the checked radio.
+            if (ViewModel != null)
+            {
+                ViewModel.MatchComparisonMode = SummaryMode.IsChecked == true ? MatchComparisonMethod.DifferentData : MatchComparisonMethod.AllData;
+            }
             UpdateMatchComparisonPanel();
         }
 

@@ -41,7 +41,8 @@ namespace BelraNor.Shell.Settings
                     if (PluginMain.RoleSettings.CurrentStudents && !PluginMain.RoleSettings.CurrentParents || (PluginMain.RoleSettings.Alumni && !PluginMain.RoleSettings.ParentsOfAlumni) || (PluginMain.RoleSettings.PastStudents && !PluginMain.RoleSettings.ParentsOfPastStudents))
                     {
                         // If any selected parents aren't synched with students, there's no way to piggyback the lifecycle
-                        PluginMain.StudentSettings.ConstituentMode = ConstituentMode.Constituent;
+                        // Set through the combo, whose binding carries it to the setting.
+                        this.ConstituentCodeMode.SelectedValue = ConstituentMode.Constituent;
                         // Locking the combo keeps the user from switching back to non-constituents
                         // after the mode has been forced.
                         this.ConstituentCodeMode.IsEnabled = false;
