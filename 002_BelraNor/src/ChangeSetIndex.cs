@@ -10,10 +10,10 @@ namespace BelraNor
     /// </summary>
     public sealed class ChangeSetIndex : RE7Streamable
     {
+        private List<ChangeSetSummary> _changeSets;
         /// <summary>
         /// Items serialize as repeated ChangeSet elements with no wrapping list element.
         /// </summary>
-        private List<ChangeSetSummary> _changeSets;
         [XmlElement("ChangeSet")]
         public List<ChangeSetSummary> ChangeSets { get { if (this._changeSets == null) this._changeSets = new List<ChangeSetSummary>(); return this._changeSets; } set { this._changeSets = value; } }
     }
