@@ -1183,7 +1183,7 @@ namespace BelraNor
             get
             {
                 NotifyProgress(IntegrationPhase.LoadingHistory, 0, 0, "");
-                // An empty list is returned without being stored when no history exists.
+                // With no history the index holds an empty list, which is returned.
                 return PluginMain.ChangeSetIndex.ChangeSets ?? new List<ChangeSetSummary>();
             }
         }
