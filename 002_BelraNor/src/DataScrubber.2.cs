@@ -60,10 +60,14 @@ namespace BelraNor
 		}
 
 		/// <summary>
-		/// Assumes AddressList is not null, unlike CleanupAddresses, which checks it.
+		/// Does nothing when AddressList is null, like CleanupAddresses.
 		/// </summary>
 		private static void CleanupBusinessAddressTypes(clBLL.nSync.UserExtendedSync user)
 		{
+			if (user.AddressList == null)
+			{
+				return;
+			}
 			foreach (var add in user.AddressList.Where(r => r.address_type == "Business/College"))
 			{
 				add.address_type = "Business";
