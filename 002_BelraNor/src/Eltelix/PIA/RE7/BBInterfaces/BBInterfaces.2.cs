@@ -31,7 +31,7 @@ namespace Eltelix.PIA.RE7.BBInterfaces
         object this[[In] EBBEnvironmentOptions lEnvironmentOption]{[return: MarshalAs(UnmanagedType.Struct)] [DispId(0x60030006)] get;}
     }
 
-    [ComImport, GuidAttribute("9C06FD18-0D04-11D2-BC7D-00E0290E1347")]
+    [ComImport, GuidAttribute("9C06FD18-0D04-11D2-BC7D-00E0290E1347"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IBBSessionContext
     {
         /// <summary>
