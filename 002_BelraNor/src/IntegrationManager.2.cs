@@ -184,7 +184,7 @@ namespace BelraNor
             // Get unlinked spouses of unconfirmed records
             var unconfirmedSpouses = changedUsers.Where(u =>
                 (string.IsNullOrEmpty(u.vendor_external_id) || !LinkedUsers.ContainsKey(u.vendor_external_id)) && 
-                u.RelationshipList.Any(r => r.IsSpouse() 
+                u.RelationshipList != null && u.RelationshipList.Any(r => r.IsSpouse() 
                 && unconfirmedRecords.RecordList.Any(uc => uc.TorbeRaID == r.GetRelationId()))).Select(u => u.user_id).ToList();
 
             if (unconfirmedSpouses.Any())
@@ -372,7 +372,7 @@ namespace BelraNor
                     // Repository batches are sent on background tasks that read LastSyncDate and
                     // the settings. This waits for them to finish before ClearCache resets shared
                     // state.
-                    while (_saveCount > 0)
+                    while (System.Threading.Interlocked.CompareExchange(ref _saveCount, 0, 0) > 0)
                     {
                         System.Threading.Thread.Sleep(1000);
                     }
@@ -419,7 +419,7 @@ namespace BelraNor
             {
                 // The count goes up before the task starts, so ProcessRecords never sees zero
                 // while a batch is still queued.
-                _saveCount++;
+                System.Threading.Interlocked.Increment(ref _saveCount);
                 // Duplicates are removed by InternalId and ObjectType, keeping the first one, so
                 // each object is sent once per batch. The task gets this separate list, so
                 // clearing repositoryMap below does not affect it.
@@ -445,7 +445,7 @@ namespace BelraNor
                         }
                         finally
                         {
-                            _saveCount--;
+                            System.Threading.Interlocked.Decrement(ref _saveCount);
                         }
                     });
 
@@ -618,7 +618,7 @@ namespace BelraNor
                     {
                         // Picks the earliest school year that ends today or later, which is the
                         // current academic year. The result is cached even when it is null.
-                        _academicYearEndDate = schoolYears.Where(s => s.end_school_year >= DateTime.Today).OrderBy(s => s.end_school_year).First().end_school_year;
+                        _academicYearEndDate = schoolYears.Where(s => s.end_school_year >= DateTime.Today).OrderBy(s => s.end_school_year).Select(s => (DateTime?)s.end_school_year).FirstOrDefault();
                     }
                     _academicYearEndDateSet = true;
                 }
