@@ -250,6 +250,7 @@ namespace BelraNor
             // LinkedUsers, and that have a spouse in the unconfirmed list are saved to that list
             // themselves. They are then left out of this run.
             var unconfirmedSpouses = allChangedUsers.Where(u => (string.IsNullOrEmpty(u.vendor_external_id) || !LinkedUsers.ContainsKey(u.vendor_external_id))
+                && u.RelationshipList != null
                 && u.RelationshipList.Any(r => r.IsSpouse() && unconfirmedRecords.RecordList.Any(uc => uc.TorbeRaID == r.GetRelationId())))
                 .Select(u => u.user_id).ToList();
 
@@ -791,7 +792,7 @@ namespace BelraNor
                         // between one year's end and the next, the next year is used. A null list
                         // leaves the date null.
                         _academicYearEndDate = schoolYears.Where(s => s.end_school_year >= DateTime.Today)
-                            .OrderBy(s => s.end_school_year).First().end_school_year;
+                            .OrderBy(s => s.end_school_year).Select(s => (DateTime?)s.end_school_year).FirstOrDefault();
                     }
 
                     _academicYearEndDateSet = true;

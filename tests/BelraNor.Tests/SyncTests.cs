@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BelraNor.RE7DataObjects;
 using BelraNor.RE7DataObjects.Contracts;
+using BelraNor.Settings;
 using BelraNor.Shell.Matching;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -112,11 +113,14 @@ namespace BelraNor.Tests
         [Fact]
         public void ConfirmedMatchesBecomeHostRecordsLinkedOnThePlatform()
         {
-            using (StandInServer.School())
+            // Between school years: no school year on the platform ends today or later.
+            using (StandInServer.School(data => data["SchoolYears"] = JArray.Parse("[{ 'end_school_year': '2025-06-13T00:00:00' }]")))
             using (var plugin = new PluginHost())
             {
                 plugin.Connect();
                 IncludeAllRoles();
+                PluginMain.StudentSettings.StudentGraduates_EndConstituentCodeMethod = DateMethod.LastDayOfAcademicYear;
+                PluginMain.StudentSettings.Save(PluginMain.SessionContext);
                 int daniel = AddPerson("Daniel", "Carter", new DateTime(1978, 6, 2));
 
                 Assert.Empty(ConfirmAndProcessAllMatches());
