@@ -44,7 +44,10 @@ namespace BelraNor
 		/// </summary>
 		public void RefreshRecord()
 		{
-			recordLoaded = false;
+			if (recordCache != null)
+			{
+				recordLoaded = false;
+			}
 		}
 
 		protected override void LoadBio()
