@@ -258,7 +258,7 @@ namespace BelraNor
                     (
                         firstDateTime >= continueThreshold ||
                         secondDateTime >= continueThreshold ||
-                        firstDateTime.DayOfYear.Equals(secondDateTime.DayOfYear)
+                        (firstDateTime.Month == secondDateTime.Month && firstDateTime.Day == secondDateTime.Day)
                     );
             };
 
