@@ -433,7 +433,7 @@ namespace BelraNor
 
         /// <summary>
         /// After saving, gives every synced school address the shared address id recorded for it. A
-        /// mapped historical id gets a new historical copy carrying that id.
+        /// mapped historical id goes to the registered historical copy, or to a new copy if none.
         /// </summary>
         public static void FixAddressSharing(IAddresses addresses, Dictionary<int, MappedAddress> torbeRaAddressMap)
         {
@@ -449,7 +449,7 @@ namespace BelraNor
 
                         if (mapped.HistoricalAddressId != null)
                         {
-                            IAddress historicalAddress = AddHistoricalCopy(addresses, kvp.Value.UpdatedAddress);
+                            IAddress historicalAddress = kvp.Value.HistoricalAddress ?? AddHistoricalCopy(addresses, kvp.Value.UpdatedAddress);
 
                             historicalAddress.AddressId = mapped.HistoricalAddressId.Value.ToString();
                         }
