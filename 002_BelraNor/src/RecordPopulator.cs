@@ -244,7 +244,7 @@ namespace BelraNor
                     };
 
             // if we're supposed to exculde phone types from RE, let's get rid of then so the "remove extra" code in UpdatePhones deletes them for us and allows RE to enforce only 1 primary address
-            preMatchedPhones.AddRange(phones.Where(p => !p.Inactive && parameters.AddressSettings.IsExcludedPhoneType(sessionContext, p.Type)));
+            preMatchedPhones.AddRange(phones.Where(p => !p.Inactive && parameters.AddressSettings != null && parameters.AddressSettings.IsExcludedPhoneType(sessionContext, p.Type)));
 
             // Phones in preMatchedPhones are left out of matching, so UpdatePhones neither
             // overwrites nor removes the email, web and CC email entries or any excluded type.
@@ -959,9 +959,9 @@ namespace BelraNor
 
                         if (mappedAddress.HistoricalAddressId.HasValue)
                         {
-                            // The copy is taken from the updated address, which already holds the
-                            // new WH values.
-                            IAddress historyAddr = AddHistoricalCopy(addresses, addressPair.Value.UpdatedAddress);
+                            // The registered historical copy takes the id; only without one is a
+                            // copy taken from the updated address, which holds the new WH values.
+                            IAddress historyAddr = addressPair.Value.HistoricalAddress ?? AddHistoricalCopy(addresses, addressPair.Value.UpdatedAddress);
                             historyAddr.AddressId = mappedAddress.HistoricalAddressId.Value.ToString();
                         }
                     }
