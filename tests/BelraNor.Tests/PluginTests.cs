@@ -80,7 +80,19 @@ namespace BelraNor.Tests
                 var connection = PluginMain.ConnectionSettings;
                 Assert.Equal(new[] { "https://school.example/", "sync.plugin", "Secret-Word-7" }, new[] { connection.TorbeRaURLAsString, connection.TorbeRaUserName, connection.TorbeRaPasswordDecrypted });
                 Assert.Equal(ConfigurationStage.Matching, connection.ConfigurationStage);
-                Assert.Equal(new DateTimeOffset(2026, 5, 4, 3, 2, 1, TimeSpan.FromHours(-4)), connection.LastSyncDate);
+                // Read on a machine ahead of UTC.
+                string zone = Environment.GetEnvironmentVariable("TZ");
+                Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+                TimeZoneInfo.ClearCachedData();
+                try
+                {
+                    Assert.Equal(new DateTimeOffset(2026, 5, 4, 3, 2, 1, TimeSpan.FromHours(-4)), connection.LastSyncDate);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("TZ", zone);
+                    TimeZoneInfo.ClearCachedData();
+                }
                 Assert.False(PluginMain.RoleSettings.Teacher);
                 Assert.True(PluginMain.RoleSettings.Coach);
                 Assert.Equal(new[] { 25 }, PluginMain.AddressSettings.PhoneTypeExclusions);

@@ -76,7 +76,7 @@ namespace BelraNor.Settings
         {
             // Both MinValue forms count as no date, so an unset value read back from storage shows
             // up as null.
-            get { return !_LastSyncDate.HasValue || _LastSyncDate == (DateTimeOffset)DateTime.MinValue || _LastSyncDate == DateTimeOffset.MinValue ? default(DateTimeOffset?) : _LastSyncDate; }
+            get { return !_LastSyncDate.HasValue || _LastSyncDate.Value.DateTime == DateTime.MinValue || _LastSyncDate == DateTimeOffset.MinValue ? default(DateTimeOffset?) : _LastSyncDate; }
             set { _LastSyncDate = value; }
         }
 
@@ -90,7 +90,7 @@ namespace BelraNor.Settings
         [XmlIgnore()]
         public DateTimeOffset? LastLinkCreationDate
         {
-            get { return !_LastLinkCreationDate.HasValue || _LastLinkCreationDate == (DateTimeOffset)DateTime.MinValue || _LastLinkCreationDate == DateTimeOffset.MinValue ? default(DateTimeOffset?) : _LastLinkCreationDate; }
+            get { return !_LastLinkCreationDate.HasValue || _LastLinkCreationDate.Value.DateTime == DateTime.MinValue || _LastLinkCreationDate == DateTimeOffset.MinValue ? default(DateTimeOffset?) : _LastLinkCreationDate; }
             set { _LastLinkCreationDate = value; }
         }
 
