@@ -64,6 +64,11 @@ namespace BelraNor.Tests
                 PluginMain.RoleSettings.Save(session);
                 PluginMain.AddressSettings.PhoneTypeExclusions.Add(25);
                 PluginMain.AddressSettings.Save(session);
+                PluginMain.DataScrubbingSettings.TitleAbbreviations = new List<AbbreviationEntry> { new AbbreviationEntry { Equivalent = "Doctor", Abbreviation = "Dr." } };
+                PluginMain.DataScrubbingSettings.CleanupTitleAbbreviations = true;
+                PluginMain.DataScrubbingSettings.Save(session);
+                PluginMain.ClearSettingCache();
+                // Saved again without its lists being read.
                 PluginMain.DataScrubbingSettings.CleanupCapitalization = true;
                 PluginMain.DataScrubbingSettings.Save(session);
                 PluginMain.StudentSettings.ConstituentTimingMode = ConstituentTimingMode.GraduationOrLeaving;
@@ -97,6 +102,8 @@ namespace BelraNor.Tests
                 Assert.True(PluginMain.RoleSettings.Coach);
                 Assert.Equal(new[] { 25 }, PluginMain.AddressSettings.PhoneTypeExclusions);
                 Assert.True(PluginMain.DataScrubbingSettings.CleanupCapitalization);
+                Assert.True(PluginMain.DataScrubbingSettings.CleanupTitleAbbreviations);
+                Assert.Equal("Dr.", PluginMain.DataScrubbingSettings.TitleAbbreviations.Single().Abbreviation);
                 Assert.Equal(ConstituentTimingMode.GraduationOrLeaving, PluginMain.StudentSettings.ConstituentTimingMode);
                 Assert.Equal(ConstituentGenderMode.Female, PluginMain.ParentSettings.ConstituentGenderMode);
                 Assert.Equal(DateMethod.LastDayOfAcademicYear, PluginMain.EmployeeSettings.UpdateConstituentCodeTimingMode);

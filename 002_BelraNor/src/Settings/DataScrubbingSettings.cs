@@ -227,21 +227,21 @@ namespace BelraNor.Settings
             // Entries that are null or have a blank side are dropped before storing. The ForXml
             // property is then pointed at the filtered list so that the serializer writes only
             // valid entries.
-            _addressAbbreviations = _addressAbbreviations != null ? _addressAbbreviations.Where(IsValidEntry).ToList() : null;
-            // If the list was never accessed, _addressAbbreviations is null. The stored list is
-            // then cleared, and on the next load the getter returns the defaults.
+            _addressAbbreviations = AddressAbbreviations != null ? AddressAbbreviations.Where(IsValidEntry).ToList() : null;
+            // The list is read through the getter, so a stored list that was never accessed is
+            // kept, and the defaults are used when nothing was stored.
             AddressAbbreviationsForXml = _addressAbbreviations;
-            // If no valid address entries remain, or the list was never read, cleanup is switched
-            // off so that a sync does not run with an empty table.
+            // If no valid address entries remain, cleanup is switched off so that a sync does not
+            // run with an empty table.
             if (_addressAbbreviations == null || _addressAbbreviations.Count == 0)
                 CleanupAddressAbbreviations = false;
 
-            _titleAbbreviations = _titleAbbreviations != null ? _titleAbbreviations.Where(IsValidEntry).ToList() : null;
+            _titleAbbreviations = TitleAbbreviations != null ? TitleAbbreviations.Where(IsValidEntry).ToList() : null;
             TitleAbbreviationsForXml = _titleAbbreviations;
             if (_titleAbbreviations == null || _titleAbbreviations.Count == 0)
                 CleanupTitleAbbreviations = false;
 
-            _suffixAbbreviations = _suffixAbbreviations != null ? _suffixAbbreviations.Where(IsValidEntry).ToList() : null;
+            _suffixAbbreviations = SuffixAbbreviations != null ? SuffixAbbreviations.Where(IsValidEntry).ToList() : null;
             SuffixAbbreviationsForXml = _suffixAbbreviations;
             if (_suffixAbbreviations == null || _suffixAbbreviations.Count == 0)
                 CleanupSuffixAbbreviations = false;
