@@ -23,6 +23,7 @@ namespace BelraNor.Shell.InitialReview
 	{
 		private WPFHost host;
 		private bool _ignoreSelectStep;
+		private bool _loadDataFailed;
 		WorkerProcess loadDataWorker;
 		public InitialDataSettingsView(WPFHost host)
 		{
@@ -288,6 +289,7 @@ namespace BelraNor.Shell.InitialReview
 
 		private void loadDataWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
+			this._loadDataFailed = false;
 			try
 			{
 				// The handler is removed in finally, so a failed download does not leave this view
@@ -297,9 +299,10 @@ namespace BelraNor.Shell.InitialReview
 			}
 			catch (Exception ee)
 			{
-				// On failure e.Result stays unset, so the Completed handler passes null to
-				// AddressSettings.Load.
+				// On failure e.Result stays unset and the Completed handler reports the error
+				// instead of loading address data.
 				CommonLog.LogEvent(ee);
+				this._loadDataFailed = true;
 			}
 			finally
 			{
@@ -337,6 +340,12 @@ namespace BelraNor.Shell.InitialReview
 		{
 			// The navigation and main panels start collapsed in the XAML and appear only after the
 			// download, so no step is used before address data is loaded.
+			if (this._loadDataFailed)
+			{
+				this.BusyIndicator.IsBusy = false;
+				MessageBox.Show("The \"on\" products data could not be downloaded. Please try again later.", "Download failed", MessageBoxButton.OK, MessageBoxImage.Error);
+				return;
+			}
 			this.AddressSettings.Load((List<clBusLogic.nSync.UserExtendedSync>)e.Result, PluginMain.SessionContext);
 
 			this.NavigationPanel.Visibility = Visibility.Visible;
