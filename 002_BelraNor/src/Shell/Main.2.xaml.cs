@@ -60,7 +60,8 @@ namespace BelraNor.Shell
         private void loadDataWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             // Only the read of SyncItems runs off the UI thread. Its value is discarded, and
-            // Completed reads SyncItems again. Errors are logged and not rethrown.
+            // Completed reads SyncItems again. Errors are logged and rethrown, so Completed sees
+            // them in e.Error.
             try
             {
                 var items = IntegrationManager.SyncItems;
@@ -68,12 +69,14 @@ namespace BelraNor.Shell
             catch (Exception ex)
             {
                 CommonLog.LogEvent(ex);
+                throw;
             }
         }
 
         private void loadDataWorker_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
-            InitializeListView();
+            if (e.Error == null)
+                InitializeListView();
             
             ProgressBar1.Visibility = System.Windows.Visibility.Hidden;
             ProgressBar1.IsIndeterminate = false;
@@ -375,8 +378,10 @@ namespace BelraNor.Shell
 
                 // Removal and disposal happen only after every step above succeeds. Afterwards the
                 // first list item is selected.
-                IntegrationManager.SyncItems.Remove(detailItem);
-                detailItem.Dispose();
+                SyncItem savedItem = detailItem;
+                IntegrationManager.SyncItems.Remove(savedItem);
+                ((ObservableCollection<SyncItem>)ItemsListView.ItemsSource).Remove(savedItem);
+                savedItem.Dispose();
                 SelectListItem(0);
             }
             catch (Exception ex)
