@@ -86,7 +86,14 @@ namespace BelraNor.Shell
         {
             // The worker is started from the UI thread, so this handler runs there and can touch
             // controls.
-            InitializeListView();
+            try
+            {
+                InitializeListView();
+            }
+            catch (Exception ex)
+            {
+                CommonLog.LogEvent(ex);
+            }
             ProgressBar1.Visibility = Visibility.Hidden;
             ProgressBar1.IsIndeterminate = false;
             RefreshArrows.IsEnabled = true;
@@ -460,8 +467,10 @@ namespace BelraNor.Shell
                 System.Windows.Forms.MessageBox.Show("Saved!");
 
                 // Removal and disposal come only after every earlier step has succeeded.
-                IntegrationManager.SyncItems.Remove(detailItem);
-                detailItem.Dispose();
+                var savedItem = detailItem;
+                IntegrationManager.SyncItems.Remove(savedItem);
+                ((ObservableCollection<SyncItem>)ItemsListView.ItemsSource).Remove(savedItem);
+                savedItem.Dispose();
                 
                 SelectListItem(0);
             }
