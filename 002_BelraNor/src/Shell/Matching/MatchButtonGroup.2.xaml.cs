@@ -102,8 +102,8 @@ namespace BelraNor.Shell.Matching
             // New ColumnDefinitions default to star width 1, so Width becomes the column count in
             // pixels, e.g. 4 buttons give 4.
             MainGrid.Width = MainGrid.ColumnDefinitions.Sum(q => q.Width.Value);
-            // The title spans every button column; with no buttons the count is 0.
-            TitleElement.SetValue(Grid.ColumnSpanProperty, MainGrid.ColumnDefinitions.Count);
+            // The title spans every button column; with no buttons it spans the grid's single implicit column.
+            TitleElement.SetValue(Grid.ColumnSpanProperty, Math.Max(1, MainGrid.ColumnDefinitions.Count));
         }
 
         /// <summary>
