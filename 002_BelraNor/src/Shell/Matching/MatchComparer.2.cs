@@ -23,9 +23,8 @@ namespace BelraNor.Shell.Matching {
             IBBSessionContext sessionContext, SummaryItem leftSummary, IList<SummaryItem> rightSummaries) {
             foreach (var rightSummary in rightSummaries) {
                 // Each right summary is reset on its own, so its ThisDifferent flags describe only
-                // its difference from the left record. ResetSummary does not clear
-                // NickNameDifference, phones, e-mails or education, so earlier values of those can
-                // carry over into this run.
+                // its difference from the left record. ResetSummary clears every flag, so no
+                // earlier values carry over into this run.
                 ResetSummary(rightSummary);
 
                 // Titles are different
@@ -314,13 +313,16 @@ namespace BelraNor.Shell.Matching {
             IBBSessionContext sessionContext, List<SummaryItem.EducationInfo> leftList, List<SummaryItem.EducationInfo> rightList) {
             foreach (var rightItem in rightList) {
                 if (rightItem.Difference == FieldDifferenceType.AllSame) {
-                    // Education entries are paired here by Type, not by the school and degree keys
-                    // used in the first pass. First throws when no left entry has that type.
+                    // Education entries are paired here by the same exact keys used in the reverse
+                    // check of the first pass.
                     var leftItem =
-                        leftList.First(
-                            l =>
-                            String.Compare(l.Type, rightItem.Type, StringComparison.CurrentCultureIgnoreCase) == 0);
-                    if (leftItem.Difference == FieldDifferenceType.OtherDifferent) {
+                        leftList.FirstOrDefault(
+                            l => l.School == rightItem.School && l.Degree == rightItem.Degree
+                            && l.Graduation == rightItem.Graduation
+                            && l.Concentration == rightItem.Concentration
+                            && l.Class == rightItem.Class
+                            && (!rightItem.Class.EqualsIgnoreCase("I") || l.Section == rightItem.Section));
+                    if (leftItem != null && leftItem.Difference == FieldDifferenceType.OtherDifferent) {
                         rightItem.Difference = FieldDifferenceType.OtherDifferent;
                     }
                 }
@@ -328,11 +330,12 @@ namespace BelraNor.Shell.Matching {
         }
 
         /// <summary>
-        /// Sets flags back to AllSame before comparing. This leaves NickNameDifference and the
-        /// phone, e-mail and education item flags untouched.
+        /// Sets flags back to AllSame before comparing, including the phone, e-mail and education
+        /// item flags.
         /// </summary>
         private static void ResetSummary(SummaryItem summary) {
             summary.TitleDifference = FieldDifferenceType.AllSame;
+            summary.NickNameDifference = FieldDifferenceType.AllSame;
             summary.BirthDateDifference = FieldDifferenceType.AllSame;
             summary.EthnicityDifference = FieldDifferenceType.AllSame;
             summary.ReligionDifference = FieldDifferenceType.AllSame;
@@ -342,6 +345,15 @@ namespace BelraNor.Shell.Matching {
             summary.BusinessDifference = FieldDifferenceType.AllSame;
             foreach (var address in summary.Addresses) {
                 address.Difference = FieldDifferenceType.AllSame;
+            }
+            foreach (var phone in summary.Phones) {
+                phone.Difference = FieldDifferenceType.AllSame;
+            }
+            foreach (var email in summary.Emails) {
+                email.Difference = FieldDifferenceType.AllSame;
+            }
+            foreach (var education in summary.EducationHistory) {
+                education.Difference = FieldDifferenceType.AllSame;
             }
         }
     }
