@@ -264,7 +264,8 @@ namespace BelraNor.Shell.Matching
                     e.DateEnrolled == rightEducation.DateEnrolled &&
                     e.DateLeft == rightEducation.DateLeft &&
                     e.Degree == rightEducation.Degree &&
-                    e.Major == rightEducation.Major)
+                    e.Major == rightEducation.Major &&
+                    e.Minor == rightEducation.Minor)
                 )
                 {
                     rightEducation.Difference = FieldDifferenceType.ThisDifferent;
@@ -427,7 +428,8 @@ namespace BelraNor.Shell.Matching
                            e.DateEnrolled == rightItem.DateEnrolled &&
                            e.DateLeft == rightItem.DateLeft &&
                            e.Degree == rightItem.Degree &&
-                           e.Major == rightItem.Major).Difference == FieldDifferenceType.OtherDifferent)
+                           e.Major == rightItem.Major &&
+                           e.Minor == rightItem.Minor).Difference == FieldDifferenceType.OtherDifferent)
                     {
                         rightItem.Difference = FieldDifferenceType.OtherDifferent;
                     }
@@ -442,6 +444,7 @@ namespace BelraNor.Shell.Matching
         static void ResetSummary(SummaryItem summary)
         {
             summary.TitleDifference = FieldDifferenceType.AllSame;
+            summary.NickNameDifference = FieldDifferenceType.AllSame;
             summary.BirthDateDifference = FieldDifferenceType.AllSame;
             summary.EthnicityDifference = FieldDifferenceType.AllSame;
             summary.ReligionDifference = FieldDifferenceType.AllSame;
@@ -452,6 +455,18 @@ namespace BelraNor.Shell.Matching
             foreach (SummaryItem.AddressInfo address in summary.Addresses)
             {
                 address.Difference = FieldDifferenceType.AllSame;
+            }
+            foreach (SummaryItem.PhoneInfo phone in summary.Phones)
+            {
+                phone.Difference = FieldDifferenceType.AllSame;
+            }
+            foreach (SummaryItem.EmailInfo email in summary.Emails)
+            {
+                email.Difference = FieldDifferenceType.AllSame;
+            }
+            foreach (SummaryItem.EducationInfo education in summary.EducationHistory)
+            {
+                education.Difference = FieldDifferenceType.AllSame;
             }
         }
     }
