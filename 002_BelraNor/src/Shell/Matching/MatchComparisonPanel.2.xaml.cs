@@ -37,7 +37,8 @@ namespace BelraNor.Shell.Matching
             {
                 return
                     _rightSummaries.Count > 0 &&
-                    !displaySearch;
+                    !displaySearch &&
+                    (_rightSummaries.Count == 1 || _selectedSummary != null);
             }
         }
 
