@@ -371,7 +371,7 @@ namespace BelraNor.Shell.Matching
             this.DataPanel.Visibility = Visibility.Visible;
             this.FloatingSave.Visibility = Visibility.Visible;
             var exceptions = (IList<MatchingException>)e.Result;
-            if (exceptions.Count > 0)
+            if (exceptions != null && exceptions.Count > 0)
             {
                 HandleMatchExceptions(exceptions.ToArray());
             }
@@ -731,6 +731,8 @@ namespace BelraNor.Shell.Matching
             catch (Exception ex)
             {
                 CommonLog.LogEvent(ex);
+                exceptions = new List<Exception> { ex };
+                e.Result = ex;
             }
             finally
             {
@@ -796,6 +798,13 @@ namespace BelraNor.Shell.Matching
             if (!string.IsNullOrEmpty(_errorMessage))
             {
                 System.Windows.Forms.MessageBox.Show(_errorMessage);
+            }
+            if (e.Result is Exception)
+            {
+                this.BusyIndicator.IsBusy = false;
+                this.DataPanel.Visibility = Visibility.Visible;
+                this.FloatingSave.Visibility = Visibility.Visible;
+                return;
             }
 
             var isSetup = PluginMain.ConnectionSettings.ConfigurationStage == ConfigurationStage.Matching;
