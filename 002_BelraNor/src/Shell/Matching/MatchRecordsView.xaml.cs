@@ -849,6 +849,7 @@ namespace BelraNor.Shell.Matching
             catch (Exception ex)
             {
                 CommonLog.LogEvent(ex);
+                e.Result = ex;
             }
             finally
             {
@@ -908,6 +909,14 @@ namespace BelraNor.Shell.Matching
 
         private void processRecordsWorker_Completed(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            if (e.Result is Exception)
+            {
+                BusyIndicator.IsBusy = false;
+                DataPanel.Visibility = Visibility.Visible;
+                FloatingSave.Visibility = Visibility.Visible;
+                MessageBox.Show("There was an error processing the matches.", "Error processing matches", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             // This must run before actuallyProcessed is computed, because that computation reads
             // PluginMain.UnconfirmedRecords.RecordList, which is set here.
             SaveUnconfirmedRecords(ViewModel);
