@@ -26,6 +26,7 @@ namespace BelraNor.Shell.ReviewChanges
 		/// </summary>
 		private WPFHost host;
 		private string errorMessage;
+		private bool processingFailed;
 		/// <summary>
 		/// Pullout panel that is fully shown now. Null while nothing is shown. The hide
 		/// storyboard's Completed handler dereferences it, so the hide animation must only start
@@ -241,6 +242,7 @@ namespace BelraNor.Shell.ReviewChanges
 			// The cache is cleared on the UI thread before the background work starts, so vm.Load
 			// reads fresh data.
 			IntegrationManager.ClearCache();
+			this.errorMessage = null;
 			this.BusyIndicator.IsBusy = true;
 		}
 
@@ -260,6 +262,7 @@ namespace BelraNor.Shell.ReviewChanges
 			catch ( Exception ex )
 			{
 				CommonLog.LogEvent( ex );
+				this.errorMessage = ex.Message;
 			}
 			finally
 			{
@@ -369,6 +372,14 @@ namespace BelraNor.Shell.ReviewChanges
 					MessageBox.Show( "Oops!  We found some additional records that need to be linked.  Please use the matching information to match these records at your earliest convenience.", "Matching candidates found", MessageBoxButton.OK, MessageBoxImage.Exclamation );
 				}
 			}
+			else
+			{
+				this.BusyIndicator.IsBusy = false;
+				if ( !string.IsNullOrEmpty( this.errorMessage ) )
+				{
+					MessageBox.Show( this.errorMessage );
+				}
+			}
 		}
 
 		private void loadDataWorker_Canceled()
@@ -427,17 +438,20 @@ namespace BelraNor.Shell.ReviewChanges
 		private void processRecordsWorker_DoWork( object sender, DoWorkEventArgs e )
 		{
 			IList<Exception> errors = null;
+			this.processingFailed = false;
 
 			try
 			{
 				IntegrationManager.OnProgress += this.loadDataWorker_OnProgress;
- 				// If ProcessRecords throws, errors stays null and errorMessage is cleared. The
- 				// exception is only logged and is not shown to the user.
+ 				// If ProcessRecords throws, the exception is logged and reported to the user as
+ 				// the error message.
  				errors = IntegrationManager.ProcessRecords( removeAdditions: true );
 			}
 			catch ( Exception ex )
 			{
 				CommonLog.LogEvent( ex );
+				errors = new List<Exception> { ex };
+				this.processingFailed = true;
 			}
 			finally
 			{
@@ -463,10 +477,13 @@ namespace BelraNor.Shell.ReviewChanges
 
 		private void processRecordsWorker_Completed( object sender, RunWorkerCompletedEventArgs e )
 		{
-			// The saved match choices are cleared and saved once processing is done. They apply
-			// only to the batch that was just processed.
-			PluginMain.NewRecordMatches.SelectionList.Clear();
-			PluginMain.NewRecordMatches.Save( PluginMain.SessionContext );
+			// The saved match choices are cleared and saved once processing finishes without an
+			// exception. They apply only to the batch that was just processed.
+			if ( !this.processingFailed )
+			{
+				PluginMain.NewRecordMatches.SelectionList.Clear();
+				PluginMain.NewRecordMatches.Save( PluginMain.SessionContext );
+			}
 
 			if ( !string.IsNullOrEmpty( errorMessage ) )
 			{
