@@ -137,11 +137,17 @@ namespace BelraNor.Shell.ReviewChanges
 				UnconfirmedRecords records = PluginMain.UnconfirmedRecords;
 				// A pending change keeps its first OriginalRoleList so the confirmation compares
 				// against the list before any edits; only NewRoleList moves. If the list is set
-				// back to that original, nothing is written and the earlier NewRoleList stays.
+				// back to that original, the pending change is cleared.
 				if (records.RolesChanged)
 				{
 					if (records.OriginalRoleList != currentRoleList)
 					{
+						records.NewRoleList = currentRoleList;
+						records.Save(PluginMain.SessionContext);
+					}
+					else
+					{
+						records.RolesChanged = false;
 						records.NewRoleList = currentRoleList;
 						records.Save(PluginMain.SessionContext);
 					}
