@@ -25,6 +25,7 @@ namespace BelraNor.Shell.Settings
         private int _RERecordId;
         private UserExtendedSync _WHUser;
         private string _errorMessage;
+        private bool _processingFailed;
         private WorkerProcess refreshAndProcessRecordsWorker;
 
         public static string Version
@@ -252,9 +253,10 @@ namespace BelraNor.Shell.Settings
 
         private void refreshAndProcessRecords_DoWork(object sender, DoWorkEventArgs e)
         {
-            // If an exception escapes, errors stays null. The failure is then only logged and
-            // _errorMessage is cleared, so no message box appears.
+            // If an exception escapes, it is logged and reported as the only error, and the run is
+            // marked as failed.
             IList<Exception> errors = null;
+            _processingFailed = false;
             try
             {
                 // The handler is attached before the cache is cleared so the reload's progress is
@@ -282,6 +284,8 @@ namespace BelraNor.Shell.Settings
             catch (Exception ex)
             {
                 CommonLog.LogEvent(ex);
+                errors = new List<Exception> { ex };
+                _processingFailed = true;
             }
             finally
             {
@@ -362,10 +366,13 @@ namespace BelraNor.Shell.Settings
                 System.Windows.Forms.MessageBox.Show(_errorMessage);
             }
 
-            // The sync date is saved even when errors were reported, and the page moves on to the
-            // updates view.
-            PluginMain.ConnectionSettings.LastSyncDate = (DateTimeOffset)IntegrationManager.LastSyncDate;
-            PluginMain.ConnectionSettings.Save(PluginMain.SessionContext);
+            // The sync date is saved even when errors were reported, unless the run failed, and the
+            // page moves on to the updates view.
+            if (!_processingFailed)
+            {
+                PluginMain.ConnectionSettings.LastSyncDate = (DateTimeOffset)IntegrationManager.LastSyncDate;
+                PluginMain.ConnectionSettings.Save(PluginMain.SessionContext);
+            }
             host.LoadPage(new DownloadUpdatesView(host));
         }
 
