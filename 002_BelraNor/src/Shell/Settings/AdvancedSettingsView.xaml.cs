@@ -285,6 +285,7 @@ namespace BelraNor.Shell.Settings
 
         private WorkerProcess refreshAndProcessRecordsWorker;
         private string _errorMessage;
+        private bool _runFailed;
         int _RERecordId;
         clBLL.nSync.UserExtendedSync _WHUser;
 
@@ -312,6 +313,7 @@ namespace BelraNor.Shell.Settings
         private void refreshAndProcessRecords_DoWork(object sender, DoWorkEventArgs e)
         {
             IList<Exception> processErrors = null;
+            _runFailed = false;
             try
             {
                 // The handler is removed in the finally block, so the static event does not keep
@@ -338,9 +340,11 @@ namespace BelraNor.Shell.Settings
             }
             catch (Exception ex)
             {
-                // An exception is only logged; processErrors stays null, so no message is shown
-                // and Completed still runs.
+                // An exception is logged and shown as an error, and Completed keeps the previous
+                // last sync date.
                 CommonLog.LogEvent(ex);
+                processErrors = new List<Exception> { ex };
+                _runFailed = true;
             }
             finally
             {
@@ -417,9 +421,13 @@ namespace BelraNor.Shell.Settings
             if (!string.IsNullOrEmpty(_errorMessage))
                 System.Windows.Forms.MessageBox.Show(_errorMessage);
 
-            // The date is taken and saved even when errors were reported above.
-            PluginMain.ConnectionSettings.LastSyncDate = IntegrationManager.LastSyncDate;
-            PluginMain.ConnectionSettings.Save(PluginMain.SessionContext);
+            // The date is taken and saved even when processing errors were reported above, but
+            // not when the run itself threw.
+            if (!_runFailed)
+            {
+                PluginMain.ConnectionSettings.LastSyncDate = IntegrationManager.LastSyncDate;
+                PluginMain.ConnectionSettings.Save(PluginMain.SessionContext);
+            }
             host.LoadPage(new DownloadUpdatesView(host));
         }
 
