@@ -88,7 +88,7 @@ namespace BelraNor
           string rawData = string.Empty;
           try
           {
-            byte[] dataToPost = Encoding.ASCII.GetBytes(postData.ToString());
+            byte[] dataToPost = Encoding.UTF8.GetBytes(postData.ToString());
             client.Headers.Add("Content-Type", "application/json");
             var data = client.UploadData(address, "POST", dataToPost);
             if (data != null)
