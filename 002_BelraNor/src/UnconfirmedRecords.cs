@@ -36,7 +36,7 @@ namespace BelraNor
         public DateTimeOffset? LastRefreshedDate
         {
             // A stored MinValue is treated as no date and reads back as null.
-            get { return (this._LastRefreshedDate.HasValue && this._LastRefreshedDate != DateTime.MinValue && this._LastRefreshedDate != DateTimeOffset.MinValue) ? this._LastRefreshedDate : (DateTimeOffset?)null; }
+            get { return (this._LastRefreshedDate.HasValue && this._LastRefreshedDate.Value.DateTime != DateTime.MinValue && this._LastRefreshedDate != DateTimeOffset.MinValue) ? this._LastRefreshedDate : (DateTimeOffset?)null; }
             set { this._LastRefreshedDate = value; }
         }
         [XmlAttribute]
