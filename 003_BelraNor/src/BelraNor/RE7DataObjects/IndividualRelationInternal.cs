@@ -234,7 +234,7 @@ namespace BelraNor.RE7DataObjects
         {
             // RelationID is written only when it differs, so an unchanged link is not reassigned.
             // ConstitID and ConstitAddressID are never copied.
-            if (RelationID != relation.RelationID)
+            if (DataObject[(int)FieldConstant.RelationID] != relation.RelationID.ToString())
             {
                 RelationID = relation.RelationID;
             }
