@@ -132,9 +132,9 @@ namespace BelraNor.RE7DataObjects
             this.WasPrimary = relation.WasPrimary;
 
             // Builds a new ViewAddress so this object does not share the source's address
-            // instance. A null source Address throws a NullReferenceException here.
+            // instance. A null source Address leaves this Address null.
             var address = relation.Address;
-            this.Address = new ViewAddress{
+            this.Address = address == null ? null : new ViewAddress{
               Type = address.Type,
               Block = address.Block,
               City = address.City,
@@ -187,6 +187,9 @@ namespace BelraNor.RE7DataObjects
                     existingInternal.Save();
                     // Writes the saved values back into the caller's object.
                     organizationRelation.CopyFrom(existingInternal);
+                    var savedRelation = organizationRelation as OrganizationRelation;
+                    if (savedRelation != null)
+                        savedRelation.Id = existingInternal.Id;
                 }
             }
             finally
