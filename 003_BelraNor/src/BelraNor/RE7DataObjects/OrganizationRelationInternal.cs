@@ -212,7 +212,8 @@ namespace BelraNor.RE7DataObjects
         {
             get
             {
-                return int.Parse((string)DataObject[(int)FieldConstant.OrganizationID]);
+                var temp = (string)DataObject[(int)FieldConstant.OrganizationID];
+                return string.IsNullOrEmpty(temp) ? 0 : int.Parse(temp);
             }
             set
             {
