@@ -100,7 +100,7 @@ namespace BelraNor.Settings
         /// Both MinValue forms read as null, so a default-valued date counts as unset.
         /// </summary>
         [XmlIgnore]
-        public DateTimeOffset? LastSyncDate { get { return _LastSyncDate.HasValue && _LastSyncDate != DateTime.MinValue && _LastSyncDate != DateTimeOffset.MinValue ? _LastSyncDate : null; } set { _LastSyncDate = value; } }
+        public DateTimeOffset? LastSyncDate { get { return _LastSyncDate.HasValue && _LastSyncDate.Value.DateTime != DateTime.MinValue && _LastSyncDate != DateTimeOffset.MinValue ? _LastSyncDate : null; } set { _LastSyncDate = value; } }
         private DateTimeOffset? _LastSyncDate;
 
         [XmlElement("LastLinkCreationDate")]
@@ -120,7 +120,7 @@ namespace BelraNor.Settings
         /// Uses the same rule as LastSyncDate: null and MinValue both read as unset.
         /// </summary>
         [XmlIgnore]
-        public DateTimeOffset? LastLinkCreationDate { get { return _LastLinkCreationDate.HasValue && _LastLinkCreationDate != DateTime.MinValue && _LastLinkCreationDate != DateTimeOffset.MinValue ? _LastLinkCreationDate : null; } set { _LastLinkCreationDate = value; } }
+        public DateTimeOffset? LastLinkCreationDate { get { return _LastLinkCreationDate.HasValue && _LastLinkCreationDate.Value.DateTime != DateTime.MinValue && _LastLinkCreationDate != DateTimeOffset.MinValue ? _LastLinkCreationDate : null; } set { _LastLinkCreationDate = value; } }
         private DateTimeOffset? _LastLinkCreationDate;
                 
         public ConfigurationStage ConfigurationStage
