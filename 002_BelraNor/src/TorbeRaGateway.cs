@@ -92,7 +92,7 @@ namespace BelraNor
                     // received text, possibly empty, deserializes.
                     try
                     {
-                        byte[] postData = Encoding.ASCII.GetBytes(data.ToString());
+                        byte[] postData = Encoding.UTF8.GetBytes(data.ToString());
                         client.Headers.Add("Content-Type", "application/json");
                         byte[] logonResponseData = client.UploadData(url, "POST", postData);
                         if (logonResponseData != null)

@@ -165,6 +165,10 @@ namespace BelraNor.Tests
                     Assert.Equal(TorbeRaGateway.ConnectionStatus.Ready, new TorbeRaGateway("sync.plugin", "Harbor-Lights-42", null).ValidateConnection());
                     Assert.Equal(TorbeRaGateway.ConnectionStatus.NoLoginContext, new TorbeRaGateway("sync.plugin", "wrong", null).ValidateConnection());
                 }
+                using (StandInServer.School(data => data["Login"]["Password"] = "Hafenlichter-Straße-42"))
+                {
+                    Assert.Equal(TorbeRaGateway.ConnectionStatus.Ready, new TorbeRaGateway("sync.plugin", "Hafenlichter-Straße-42", null).ValidateConnection());
+                }
                 using (StandInServer.School(data => data["Integration"]["enabled"] = false))
                 {
                     Assert.Equal(TorbeRaGateway.ConnectionStatus.NotEnabled, new TorbeRaGateway("sync.plugin", "Harbor-Lights-42", null).ValidateConnection());
