@@ -24,6 +24,7 @@ namespace BelraNor.Shell.ReviewChanges
 
         private WPFHost host;
         private string errorMessage;
+        private bool processingFailed;
         private StackPanel displayedPanel, targetPanel;
         private ReviewChangesViewModel _viewModel;
 
@@ -211,6 +212,7 @@ namespace BelraNor.Shell.ReviewChanges
             // The cache is cleared so that the load reads current data instead of a previous
             // run's.
             IntegrationManager.ClearCache();
+            this.errorMessage = null;
 
             this.BusyIndicator.IsBusy = true;
         }
@@ -230,9 +232,10 @@ namespace BelraNor.Shell.ReviewChanges
             }
             catch (Exception ex)
             {
-                // If loading throws, the exception is only logged and e.Result stays null. The
-                // completion handler then skips all UI updates.
+                // If loading throws, the exception is logged, e.Result stays null and the
+                // completion handler shows the message.
                 CommonLog.LogEvent(ex);
+                this.errorMessage = ex.Message;
             }
             finally
             {
@@ -369,6 +372,14 @@ namespace BelraNor.Shell.ReviewChanges
                     System.Windows.MessageBox.Show("Oops!  We found some additional records that need to be linked.  Please use the matching information to match these records at your earliest convenience.", "Matching candidates found", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
                 }
             }
+            else
+            {
+                this.BusyIndicator.IsBusy = false;
+                if (!String.IsNullOrEmpty(errorMessage))
+                {
+                    System.Windows.Forms.MessageBox.Show(errorMessage);
+                }
+            }
         }
 
         private void loadDataWorker_Canceled()
@@ -413,17 +424,20 @@ namespace BelraNor.Shell.ReviewChanges
         private void processRecordsWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             IList<Exception> exceptions = null;
+            this.processingFailed = false;
 
             try
             {
                 IntegrationManager.OnProgress += loadDataWorker_OnProgress;
-                // Per-record failures come back as a list. A thrown exception is only logged, and
-                // errorMessage then ends up null.
+                // Per-record failures come back as a list. A thrown exception is logged and
+                // reported as the error message.
                 exceptions = IntegrationManager.ProcessRecords(saveSyncDate: true);
             }
             catch (Exception ex)
             {
                 CommonLog.LogEvent(ex);
+                exceptions = new List<Exception> { ex };
+                this.processingFailed = true;
             }
             finally
             {
@@ -450,10 +464,13 @@ namespace BelraNor.Shell.ReviewChanges
         }
         private void processRecordsWorker_Completed(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
-            // Stored match choices are cleared and saved after every processing run, whether or
-            // not errors were reported.
-            PluginMain.NewRecordMatches.SelectionList.Clear();
-            PluginMain.NewRecordMatches.Save(PluginMain.SessionContext);
+            // Stored match choices are cleared and saved after every processing run that did not
+            // throw, whether or not errors were reported.
+            if (!this.processingFailed)
+            {
+                PluginMain.NewRecordMatches.SelectionList.Clear();
+                PluginMain.NewRecordMatches.Save(PluginMain.SessionContext);
+            }
 
             if (!String.IsNullOrEmpty(errorMessage))
             {
