@@ -348,8 +348,8 @@ namespace BelraNor.Shell.InitialReview
             }
             catch (Exception ex)
             {
-                // On failure e.Result stays unset, and Completed passes null to
-                // AddressSettings.Load.
+                // On failure e.Result stays unset, and Completed reports the error instead of
+                // loading address data.
                 CommonLog.LogEvent(ex);
             }
             finally 
@@ -393,6 +393,12 @@ namespace BelraNor.Shell.InitialReview
         /// </summary>
         private void loadDataWorker_Completed(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            if (e.Result == null)
+            {
+                BusyIndicator.IsBusy = false;
+                MessageBox.Show("The \"on\" products data could not be downloaded. Please try again later.", "Download failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             this.AddressSettings.Load((List<clBLL.nSync.UserExtendedSync>)e.Result, PluginMain.SessionContext);
             this.NavigationPanel.Visibility = Visibility.Visible;
             MainPanel.Visibility = Visibility.Visible;
