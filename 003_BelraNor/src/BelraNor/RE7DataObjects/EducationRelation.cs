@@ -214,6 +214,9 @@ namespace BelraNor.RE7DataObjects
                     existingInternal.Save();
                     // Writes the saved values back into the caller's object.
                     educationRelation.CopyFrom(existingInternal);
+                    var savedRelation = educationRelation as EducationRelation;
+                    if (savedRelation != null)
+                        savedRelation.Id = existingInternal.Id;
                 }
             }
             finally
