@@ -34,12 +34,12 @@ namespace Eltelix.DataSecurity {
         internal static string Convert(byte[] b, bool hexify) {
             string r = "";
             if(b.Length > 0) {
-                for(long x = 0; x <= b.Length - 1; x++) {
+                for(int x = 0; x <= b.Length - 1; x++) {
                     if(hexify) {
-                        r += Conversion.Hex(b[(int)x]).PadLeft(2, '0');
+                        r += Conversion.Hex(b[x]).PadLeft(2, '0');
                     }
                     else {
-                        r += Strings.Chr((int)b[(int)x]);
+                        r += Strings.Chr(b[x]);
                     }
                 }
             }

@@ -59,24 +59,24 @@ namespace Eltelix.DataSecurity {
             if(value.Length > 0) {
                 if(_decryptor == null) _decryptor = _provider.CreateDecryptor();
                 CryptoStream cs = null;
-                Exception httpECS = null;
+                Exception caughtException = null;
                 MemoryStream ms = null;
                 try	{
                     ms = new MemoryStream(Common.Convert(value, true));
                     cs = new CryptoStream(ms, _decryptor, CryptoStreamMode.Read);
 					byte[] b = new byte[(int)Math.Round(value.Length / 2d - 1d) + 1];
-                    long l = cs.Read(b, 0, b.Length);
-                    Array.Resize(ref b, (int)(l - 1) + 1);
+                    int bytesRead = cs.Read(b, 0, b.Length);
+                    Array.Resize(ref b, bytesRead);
                     result = Common.Convert(b, false);
                 }
                 catch (Exception ex) {
-                    httpECS = ex;
+                    caughtException = ex;
                 }
                 finally {
                     if(cs != null) cs.Close();
                     if(ms != null) ms.Close();
                 }
-                if(httpECS != null) throw httpECS;
+                if(caughtException != null) throw caughtException;
             }
             return result;
         }
@@ -87,7 +87,7 @@ namespace Eltelix.DataSecurity {
             if(value.Length > 0) {
                 if(_encryptor == null) _encryptor = _provider.CreateEncryptor();
                 CryptoStream cs = null;
-                Exception httpECS = null;
+                Exception caughtException = null;
                 MemoryStream ms = null;
                 try	{
                     ms = new MemoryStream();
@@ -98,13 +98,13 @@ namespace Eltelix.DataSecurity {
                     result = Common.Convert(ms.ToArray(), true);
                 }
                 catch(Exception ex) {
-                    httpECS = ex;
+                    caughtException = ex;
                 }
                 finally {
                     cs.Close();
                     ms.Close();
                 }
-                if(httpECS != null) throw httpECS;
+                if(caughtException != null) throw caughtException;
             }
             return result;
         }
@@ -132,9 +132,9 @@ namespace Eltelix.DataSecurity {
         }
 
         void IDisposable.Dispose() {
-            if (_encryptor != null) ((IDisposable)_encryptor).Dispose();
+            if (_encryptor != null) _encryptor.Dispose();
             _encryptor = null;
-            if (_decryptor != null) ((IDisposable)_decryptor).Dispose();
+            if (_decryptor != null) _decryptor.Dispose();
             _decryptor = null;
             if (_provider != null) _provider.Clear();
             _provider = null;
