@@ -91,8 +91,8 @@ namespace BelraNor.RE7DataObjects
                 {
                     this._id = (string)this.DataObject[(int)FieldConstant.Id];
 
-                    int hasId = 0;
-                    if (int.TryParse(this._id, out hasId) && hasId < 0)
+                    int parsedId = 0;
+                    if (int.TryParse(this._id, out parsedId) && parsedId < 0)
                         this._id = "";
                 }
 
@@ -108,9 +108,9 @@ namespace BelraNor.RE7DataObjects
                 {
                     this._addressId = (string)this.DataObject[(int)FieldConstant.AddressId];
 
-                    int hasAddressId = 0;
+                    int parsedAddressId = 0;
                     // Negative numeric values are treated as no link and reported as empty.
-                    if (int.TryParse(this._addressId, out hasAddressId) && hasAddressId < 0)
+                    if (int.TryParse(this._addressId, out parsedAddressId) && parsedAddressId < 0)
                         this._addressId = "";
                 }
                 

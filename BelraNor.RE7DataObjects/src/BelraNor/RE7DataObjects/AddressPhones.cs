@@ -32,9 +32,7 @@ namespace BelraNor.RE7DataObjects
 
         public Contracts.IPhone Add()
         {
-            IBBDataObject phone = (IBBDataObject)this._phones.Add();
-
-            return new AddressPhone(phone, this.SessionContext);
+            return new AddressPhone((IBBDataObject)this._phones.Add(), this.SessionContext);
         }
 
         public void Remove(Contracts.IPhone phone)
@@ -61,9 +59,7 @@ namespace BelraNor.RE7DataObjects
         {
             get 
             {
-                IBBDataObject phone = (IBBDataObject)this._phones.Item(index);
-
-                return new AddressPhone(phone, this.SessionContext);
+                return new AddressPhone((IBBDataObject)this._phones.Item(index), this.SessionContext);
             }
         }
 

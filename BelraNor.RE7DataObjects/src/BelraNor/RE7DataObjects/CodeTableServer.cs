@@ -225,19 +225,18 @@ namespace BelraNor.RE7DataObjects {
                         topObject = DataObjectBase.CreateTopObject(SessionContext, "RELibB7.CTableEntry", 0, false);
                         IBBSessionContext sessionContext = SessionContext;
                         topObject.Init(ref sessionContext);
-                        var rs = (IBBDataObject)topObject;
-                        rs[(int)FieldConstant.CodeTablesId] = TableNumber;
-                        rs[(int)FieldConstant.LongDescription] = value;
+                        topObject[(int)FieldConstant.CodeTablesId] = TableNumber;
+                        topObject[(int)FieldConstant.LongDescription] = value;
                         string shortDescription = null;
                         if (ShortDescriptionLength > 0) {
                             shortDescription = GetUniqueShortDescription(value);
-                            rs[(int)FieldConstant.ShortDescription] = shortDescription;
+                            topObject[(int)FieldConstant.ShortDescription] = shortDescription;
                         }
                         if (TableNumber == ECodeTableNumbers.tbnumPhoneTypes) {
                             if (phoneType != null) {
                                 // Single throws unless exactly one static phone type has this id.
                                 // The field receives that type's description.
-                                rs[(int)FieldConstant.PhoneType] = GetStaticCodeTableServer(EStaticTableNumbers.staticnumPhoneTypes, SessionContext).LongDescriptions
+                                topObject[(int)FieldConstant.PhoneType] = GetStaticCodeTableServer(EStaticTableNumbers.staticnumPhoneTypes, SessionContext).LongDescriptions
                                     .Single(d => d.Value == (int)phoneType.Value).Key;
                             } else {
                                 // Entries created without a phone type are listed as phone number
@@ -247,7 +246,7 @@ namespace BelraNor.RE7DataObjects {
                         }
                         topObject.Save();
                         // The entry id exists only after Save.
-                        result = Int32.Parse(rs[(int)FieldConstant.EntryId].ToString());
+                        result = Int32.Parse(topObject[(int)FieldConstant.EntryId].ToString());
                         // The caches change only after a successful save, so a failed save leaves
                         // them as they were.
                         _longEntries.Add(value, result);
@@ -353,9 +352,9 @@ namespace BelraNor.RE7DataObjects {
         private static void DeleteEntryIdIfExists(CodeTableDictionary entries, int entryId) {
             // Copied into a list first, because removing from the dictionary while enumerating it
             // would throw.
-            var s = entries.Where(n => n.Value == entryId).ToList();
-            if (s.Count() > 0) {
-                foreach (var t in s) {
+            var matchingEntries = entries.Where(n => n.Value == entryId).ToList();
+            if (matchingEntries.Count() > 0) {
+                foreach (var t in matchingEntries) {
                     entries.Remove(t.Key);
                 }
             }

@@ -81,9 +81,8 @@ namespace BelraNor.RE7DataObjects
 		{
 			// Null and DateTime.MinValue both clear the field. The short date is written in the
 			// current culture, matching the current-culture parse on read.
-			string s = (value.HasValue && value.Value != DateTime.MinValue)
+			DataObject[field] = (value.HasValue && value.Value != DateTime.MinValue)
 				? value.Value.ToString("d", System.Globalization.CultureInfo.CurrentCulture) : string.Empty;
-			DataObject[field] = s;
 		}
 
 		/// <summary>

@@ -154,7 +154,7 @@ namespace BelraNor.RE7DataObjects
         private void Initialize(int ID, IBBSessionContext sessionContext)
         {
             this.SessionContext = sessionContext;
-            this.DataObject = (IBBDataObject)CreateTopObject(sessionContext, "ConstitData7.CEducation2", ID, false);
+            this.DataObject = CreateTopObject(sessionContext, "ConstitData7.CEducation2", ID, false);
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ namespace BelraNor.RE7DataObjects
         {
             SessionContext = sessionContext;
             // The session-only constructor passes ID 0.
-            DataObject = (IBBDataObject)CreateTopObject(sessionContext, "ConstitData7.CIndividual2", ID, false);
+            DataObject = CreateTopObject(sessionContext, "ConstitData7.CIndividual2", ID, false);
         }
 
         public string Id
@@ -192,11 +192,11 @@ namespace BelraNor.RE7DataObjects
         {
             get
             {
-                string sequence = DataObject[(int)FieldConstant.ConstitAddressID];
+                string constitAddressId = DataObject[(int)FieldConstant.ConstitAddressID];
                 // An empty field reads as 0, the same rule as Sequence.
-                if (!string.IsNullOrEmpty(sequence))
+                if (!string.IsNullOrEmpty(constitAddressId))
                 {
-                    return int.Parse(sequence);
+                    return int.Parse(constitAddressId);
                 }
                 return 0;
             }

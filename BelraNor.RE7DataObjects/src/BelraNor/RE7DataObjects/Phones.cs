@@ -75,50 +75,50 @@ namespace BelraNor.RE7DataObjects
         {
             // Type matching ignores case under the current culture. Only the first active match of
             // each kind is used.
-            var phoneDU = phoneList.FirstOrDefault(p => { return !p.Inactive && string.Equals(p.Type, phoneType, StringComparison.CurrentCultureIgnoreCase) && !p.Locked; });
+            var unlockedPhone = phoneList.FirstOrDefault(p => { return !p.Inactive && string.Equals(p.Type, phoneType, StringComparison.CurrentCultureIgnoreCase) && !p.Locked; });
 
-            var phoneUP = phoneList.FirstOrDefault(p => { return !p.Inactive && string.Equals(p.Type, phoneType, StringComparison.CurrentCultureIgnoreCase) && p.Locked; });
+            var lockedPhone = phoneList.FirstOrDefault(p => { return !p.Inactive && string.Equals(p.Type, phoneType, StringComparison.CurrentCultureIgnoreCase) && p.Locked; });
             // An empty value marks the unlocked phone inactive and never touches the locked one.
             // The returned phone may be one just marked inactive, or null.
             if (!string.IsNullOrEmpty(phoneValue))
             {
-                if (phoneUP == null)
+                if (lockedPhone == null)
                 {
-                    if (phoneDU == null)
+                    if (unlockedPhone == null)
                     {
-                        phoneDU = phones.Add();
-                        phoneDU.Type = phoneType;
+                        unlockedPhone = phones.Add();
+                        unlockedPhone.Type = phoneType;
                     }
-                    phoneDU.Number = phoneValue;
-                    phoneDU.ShareStatus = PhoneShareStatus.DoNotShare;
+                    unlockedPhone.Number = phoneValue;
+                    unlockedPhone.ShareStatus = PhoneShareStatus.DoNotShare;
                 }
-                else if (phoneUP.Number == phoneValue)
+                else if (lockedPhone.Number == phoneValue)
                 {
                     //If a phone is locked, use it.
-                    if (phoneDU != null)
+                    if (unlockedPhone != null)
                     {
-                        phones.Remove(phoneDU);
+                        phones.Remove(unlockedPhone);
                     }
                 }
                 else
                 {
                     // The locked phone is kept, and an unlocked phone of the same type holds the
                     // new number next to it.
-                    if (phoneDU == null)
+                    if (unlockedPhone == null)
                     {
-                        phoneDU = phones.Add();
-                        phoneDU.Type = phoneType;
+                        unlockedPhone = phones.Add();
+                        unlockedPhone.Type = phoneType;
                     }
-                    phoneDU.Number = phoneValue;
-                    phoneDU.ShareStatus = PhoneShareStatus.DoNotShare;
+                    unlockedPhone.Number = phoneValue;
+                    unlockedPhone.ShareStatus = PhoneShareStatus.DoNotShare;
                 }
             }
-            else if (phoneDU != null)
+            else if (unlockedPhone != null)
             {
-                phones.Remove(phoneDU);
+                phones.Remove(unlockedPhone);
             }
 
-            return phoneDU;
+            return unlockedPhone;
         }
 
         public static void RemoveDuplicatePhones(IPhones phones, IBBSessionContext sessionContext)

@@ -80,7 +80,7 @@ namespace BelraNor.RE7DataObjects
         public Record(IBBSessionContext sessionContext)
         {
             this.SessionContext = sessionContext;
-            this.DataObject = (IBBDataObject)CreateTopObject(sessionContext, "ConstitData7.CRecord", 0, false);
+            this.DataObject = CreateTopObject(sessionContext, "ConstitData7.CRecord", 0, false);
             this._record = (CRecord)this.DataObject;
 
             // Writing the value also fills the IsConstituent cache. A new record then reports
@@ -102,7 +102,7 @@ namespace BelraNor.RE7DataObjects
 
         private void Load(int recordID, bool readOnly = false)
         {
-            this.DataObject = (IBBDataObject)CreateTopObject(this.SessionContext, "ConstitData7.CRecord", recordID, readOnly);
+            this.DataObject = CreateTopObject(this.SessionContext, "ConstitData7.CRecord", recordID, readOnly);
             this._record = (CRecord)this.DataObject;
 
             // An ID below 1 gets the same non-constituent default as a new record.
@@ -1002,7 +1002,7 @@ namespace BelraNor.RE7DataObjects
         /// These are field indexes for the data object's indexer. Each value must match the host's
         /// field numbering for a constituent record.
         /// </summary>
-        private enum FieldConstant : int
+        internal enum FieldConstant : int
         {
             LookupID = 5,
             ID = 14,

@@ -119,7 +119,7 @@ namespace BelraNor.RE7DataObjects
             IBBTopObject record = DataObjectBase.CreateTopObject(sessionContext, "ConstitData7.CRecord", recordId);
             try
             {
-                record[22] = lastName;
+                record[(int)Record.FieldConstant.LastName] = lastName;
                 record.Save();
             }
             finally

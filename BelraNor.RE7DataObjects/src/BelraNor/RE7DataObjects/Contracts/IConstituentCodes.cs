@@ -5,10 +5,7 @@ namespace BelraNor.RE7DataObjects.Contracts
     public interface IConstituentCodes : IEnumerable<IConstituentCode>
     {
         IConstituentCode Add();
-        /// <summary>
-        /// The parameter is named address but takes a constituent code.
-        /// </summary>
-        void Remove(IConstituentCode address);
+        void Remove(IConstituentCode constituentCode);
         IConstituentCode this[int index] { get; }
     }
 }
