@@ -208,29 +208,29 @@ namespace BelraNor.Shell
             {
                 // Every address must be the concrete Address type; any other IAddress
                 // implementation throws InvalidCastException here.
-                var i_address = (Address)address;
+                var concreteAddress = (Address)address;
 
-                string type = i_address.Type;
+                string type = concreteAddress.Type;
 
                 IAddress modifiedAddress = findModifiedAddress(type);
 
                 if (modifiedAddress != null)
                 {
-                    AddCompareRow(type, i_address.Block, modifiedAddress.Block);
+                    AddCompareRow(type, concreteAddress.Block, modifiedAddress.Block);
                     // The type label appears only on an address's first row; the following rows of
                     // the same address leave it blank.
-                    AddCompareRow(String.Empty, i_address.City, modifiedAddress.City);
-                    AddCompareRow(String.Empty, i_address.State, modifiedAddress.State);
-                    AddCompareRow(String.Empty, i_address.Zipcode, modifiedAddress.Zipcode);
-                    AddCompareRow(String.Empty, i_address.Country, modifiedAddress.Country);
-                    AddCompareRow(String.Empty, i_address.Region, modifiedAddress.Region);
+                    AddCompareRow(String.Empty, concreteAddress.City, modifiedAddress.City);
+                    AddCompareRow(String.Empty, concreteAddress.State, modifiedAddress.State);
+                    AddCompareRow(String.Empty, concreteAddress.Zipcode, modifiedAddress.Zipcode);
+                    AddCompareRow(String.Empty, concreteAddress.Country, modifiedAddress.Country);
+                    AddCompareRow(String.Empty, concreteAddress.Region, modifiedAddress.Region);
 
-                    foreach (IPhone phone in i_address.Phones)
+                    foreach (IPhone phone in concreteAddress.Phones)
                     {
                         if (!phone.Inactive)
                         {
-                            string updatedType = phone.Type;
-                            var modifiedPhone = findModifiedPhone(modifiedAddress, updatedType);
+                            string phoneType = phone.Type;
+                            var modifiedPhone = findModifiedPhone(modifiedAddress, phoneType);
 
                             if (modifiedPhone != null)
                             {
@@ -517,22 +517,22 @@ namespace BelraNor.Shell
         {
             // Add throws ArgumentException on a repeated key. Names are added in alphabetical
             // order.
-            Dictionary<Int32, String> myCollection = new Dictionary<int, string>();
+            Dictionary<Int32, String> codeTables = new Dictionary<int, string>();
 
-            myCollection.Add(5015, "Address Types"); 
-            myCollection.Add(6, "Degrees");
-            myCollection.Add(5003, "Ethnicities"); 
-            myCollection.Add(5005, "Industries"); 
-            myCollection.Add(5079, "Major/Minor"); 
-            myCollection.Add(5014, "Phone Types"); 
-            myCollection.Add(5006, "Professions");
-            myCollection.Add(5008, "Relationships"); 
-            myCollection.Add(5009, "Religions"); 
-            myCollection.Add(5010, "Schools"); 
-            myCollection.Add(5012, "Suffixes"); 
-            myCollection.Add(5013, "Titles"); 
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumAddressTypes, "Address Types"); 
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumDegrees, "Degrees");
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumEthnicities, "Ethnicities"); 
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumIndustries, "Industries"); 
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumMajorMinor, "Major/Minor"); 
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumPhoneTypes, "Phone Types"); 
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumProfessions, "Professions");
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumRelationships, "Relationships"); 
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumReligions, "Religions"); 
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumSchools, "Schools"); 
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumSuffixes, "Suffixes"); 
+            codeTables.Add((int)Eltelix.PIA.RE7.BBInterfaces.ECodeTableNumbers.tbnumTitles, "Titles"); 
             
-            CodeTables.ItemsSource = myCollection;
+            CodeTables.ItemsSource = codeTables;
             // The combo box shows the name, and its SelectedValue is the numeric key.
             CodeTables.DisplayMemberPath = "Value";
             CodeTables.SelectedValuePath = "Key";

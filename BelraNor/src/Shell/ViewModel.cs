@@ -19,8 +19,7 @@ namespace BelraNor.Shell
             // throws only when someone is listening.
             if (PropertyChanged != null)
             {
-                var e = new System.ComponentModel.PropertyChangedEventArgs(GetPropertyName(propertyExpression));
-                PropertyChanged(this, e);
+                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(GetPropertyName(propertyExpression)));
             }
         }
 

@@ -402,8 +402,7 @@ namespace BelraNor.Shell.Matching
                 // The handler is removed in finally, so a failed confirm-all leaves no
                 // subscription behind.
                 ViewModel.OnLoadProgress += confirmAllMatchesWorker_OnProgress;
-                var exceptions = ViewModel.ConfirmAllMatches();
-                e.Result = exceptions;
+                e.Result = ViewModel.ConfirmAllMatches();
             }
             catch (Exception ex)
             {
@@ -648,9 +647,9 @@ namespace BelraNor.Shell.Matching
 
             // A modal adorner covers the view while the confirmation dialog is open. It is removed
             // whatever the dialog returns.
-            var frameworkElement = Content as UIElement;
-            var layer = AdornerLayer.GetAdornerLayer(frameworkElement);
-            var adorner = new ModalWindow(frameworkElement);
+            var contentElement = Content as UIElement;
+            var layer = AdornerLayer.GetAdornerLayer(contentElement);
+            var adorner = new ModalWindow(contentElement);
             layer.Add(adorner);
 
             var result = new Window
@@ -928,8 +927,8 @@ namespace BelraNor.Shell.Matching
 
             // LastSyncDate is copied only while the stage is still Matching. The stage then always
             // moves to SetupComplete, and the same flag is passed on to ReviewChangesView.
-            var validateSince = PluginMain.ConnectionSettings.ConfigurationStage == BelraNor.Settings.ConfigurationStage.Matching;
-            if (validateSince)
+            var initialProcessing = PluginMain.ConnectionSettings.ConfigurationStage == BelraNor.Settings.ConfigurationStage.Matching;
+            if (initialProcessing)
             {
                 PluginMain.ConnectionSettings.LastSyncDate = IntegrationManager.LastSyncDate;
             }
@@ -948,7 +947,7 @@ namespace BelraNor.Shell.Matching
             PluginMain.MatchSelections.SelectionList.RemoveAll(m => actuallyProcessed.Any(a => a.TorbeRaID == m.TorbeRaID));
             PluginMain.MatchSelections.Save(PluginMain.SessionContext);
 
-            host.LoadPage(new ReviewChangesView(host, validateSince));
+            host.LoadPage(new ReviewChangesView(host, initialProcessing));
         }
 
         private void processRecordsWorker_Canceled()

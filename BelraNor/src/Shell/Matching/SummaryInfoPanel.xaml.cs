@@ -102,13 +102,13 @@ namespace BelraNor.Shell.Matching
                     // Assumes every item is a SummaryItem.ItemInfo with a realized container; the
                     // cast below throws otherwise.
                     var listViewItem = (ListViewItem)listView.ItemContainerGenerator.ContainerFromItem(value);
-                    var framEle = GetFrameworkElementByName<ContentPresenter>(listViewItem);
+                    var contentPresenter = GetFrameworkElementByType<ContentPresenter>(listViewItem);
 
                     var dt = listView.ItemTemplate;
-                    if (dt != null && framEle != null)
+                    if (dt != null && contentPresenter != null)
                     {
-                        var label = dt.FindName("Label", framEle) as TextBlock;
-                        var val = dt.FindName("Value", framEle) as TextBlock;
+                        var label = dt.FindName("Label", contentPresenter) as TextBlock;
+                        var val = dt.FindName("Value", contentPresenter) as TextBlock;
 
                         SetFieldDisplayStyle(label, val, ((SummaryItem.ItemInfo)value).Difference);
                     }
@@ -120,7 +120,7 @@ namespace BelraNor.Shell.Matching
         /// Depth-first search returning the first descendant whose exact type is T; subclasses of T
         /// do not match. Returns null when none is found.
         /// </summary>
-        private static T GetFrameworkElementByName<T>(FrameworkElement referenceElement) where T : FrameworkElement
+        private static T GetFrameworkElementByType<T>(FrameworkElement referenceElement) where T : FrameworkElement
         {
             FrameworkElement child = null;
             for (var i = 0; i < VisualTreeHelper.GetChildrenCount(referenceElement); i++)
@@ -130,7 +130,7 @@ namespace BelraNor.Shell.Matching
                     break;
                 if (child != null)
                 {
-                    child = (FrameworkElement)GetFrameworkElementByName<T>(child);
+                    child = GetFrameworkElementByType<T>(child);
                     if (child != null && child.GetType() == typeof(T))
                         break;
                 }

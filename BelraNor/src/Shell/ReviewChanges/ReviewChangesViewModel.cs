@@ -35,18 +35,14 @@ namespace BelraNor.Shell.ReviewChanges
         /// </summary>
         private IList<RecordAddition> GetAdditionList( GroupingMode mode )
         {
-            IList<RecordAddition> list;
             if ( !additionLists.ContainsKey ( mode ) )
             {
-                IList<RecordAddition> emptyList = new List<RecordAddition>();
-                return emptyList;
+                return new List<RecordAddition>();
             }
             else
             {
-                list = additionLists[mode];
+                return additionLists[mode];
             }
-
-            return list;
         }
 
         public IList<Update> Updates { get; set; }

@@ -84,7 +84,7 @@ namespace BelraNor.Shell.ReviewChanges
 		{
 			if (Save())
 			{
-				_host.LoadPage((UIElement)new DownloadUpdatesView(_host));
+				_host.LoadPage(new DownloadUpdatesView(_host));
 			}
 		}
 
@@ -121,7 +121,7 @@ namespace BelraNor.Shell.ReviewChanges
 			// The result of Save is ignored, so the advanced page opens even when the empty-role
 			// check fails and nothing was saved.
 			Save();
-			_host.LoadPage((UIElement)new AdvancedSettingsView(_host));
+			_host.LoadPage(new AdvancedSettingsView(_host));
 		}
 
 		private void SaveRoleChanges()
@@ -164,32 +164,32 @@ namespace BelraNor.Shell.ReviewChanges
 
 		private void ConnectionSettings_Click(object sender, RoutedEventArgs e)
 		{
-			ScrollTo((UIElement)ConnectionSettings);
+			ScrollTo(ConnectionSettings);
 		}
 
 		private void ParentSettings_Click(object sender, RoutedEventArgs e)
 		{
-			ScrollTo((UIElement)ParentSettings);
+			ScrollTo(ParentSettings);
 		}
 
 		private void StudentSettings_Click(object sender, RoutedEventArgs e)
 		{
-			ScrollTo((UIElement)StudentSettings);
+			ScrollTo(StudentSettings);
 		}
 
 		private void EmployeeSettings_Click(object sender, RoutedEventArgs e)
 		{
-			ScrollTo((UIElement)EmployeeSettings);
+			ScrollTo(EmployeeSettings);
 		}
 
 		private void AddressSettings_Click(object sender, RoutedEventArgs e)
 		{
-			ScrollTo((UIElement)AddressSettings);
+			ScrollTo(AddressSettings);
 		}
 
 		private void DataScrubbingSettings_Click(object sender, RoutedEventArgs e)
 		{
-			ScrollTo((UIElement)DataScrubbingSettings);
+			ScrollTo(DataScrubbingSettings);
 		}
 
 		private void ScrollTo(UIElement element)
@@ -197,8 +197,8 @@ namespace BelraNor.Shell.ReviewChanges
 			// Element position relative to the viewport; adding the current offset gives its
 			// absolute offset in the content. With an element 120 below the top and an offset of
 			// 300, the target is 420.
-			Point transformToAncestor = element.TranslatePoint(new Point(), (UIElement)MainScrollViewer);
-			AnimateScroll(MainScrollViewer, transformToAncestor.Y + MainScrollViewer.VerticalOffset);
+			Point elementOffset = element.TranslatePoint(new Point(), MainScrollViewer);
+			AnimateScroll(MainScrollViewer, elementOffset.Y + MainScrollViewer.VerticalOffset);
 		}
 
 		/// <summary>
@@ -208,17 +208,15 @@ namespace BelraNor.Shell.ReviewChanges
 		private static void AnimateScroll(ScrollViewer scrollViewer, double ToValue)
 		{
 			DoubleAnimation doubleAnimation = new DoubleAnimation();
-			double? fromOffset = scrollViewer.VerticalOffset;
-			doubleAnimation.From = fromOffset;
-			double? toOffset = ToValue;
-			doubleAnimation.To = toOffset;
+			doubleAnimation.From = scrollViewer.VerticalOffset;
+			doubleAnimation.To = ToValue;
 
 			// 400 milliseconds.
-			doubleAnimation.Duration = (Duration)new TimeSpan(0, 0, 0, 0, 400);
+			doubleAnimation.Duration = new TimeSpan(0, 0, 0, 0, 400);
 			Storyboard storyboard = new Storyboard();
-			storyboard.Children.Add((Timeline)doubleAnimation);
-			Storyboard.SetTarget((DependencyObject)doubleAnimation, (DependencyObject)scrollViewer);
-			Storyboard.SetTargetProperty((DependencyObject)doubleAnimation, new PropertyPath(VerticalOffsetProperty));
+			storyboard.Children.Add(doubleAnimation);
+			Storyboard.SetTarget(doubleAnimation, scrollViewer);
+			Storyboard.SetTargetProperty(doubleAnimation, new PropertyPath(VerticalOffsetProperty));
 			storyboard.Begin();
 		}
 

@@ -122,16 +122,16 @@ namespace BelraNor.Shell.Settings
             // A copy, so removing matches leaves _digitalTypes intact. The data side here is the
             // fixed list, not the synced data: a table holding only "Email" leaves "Web address"
             // and "CC Email" in the last column.
-            var torbeRaPhoneTypes = _digitalTypes.ToList();
+            var unmatchedDigitalTypes = _digitalTypes.ToList();
 
             foreach (var codeDefinition in phoneTypeCodeTableServer.LongDescriptions.Keys
                 .Where(n => _digitalTypes.Contains(n))
                 .OrderBy(n => n))
             {
-                if (torbeRaPhoneTypes.Contains(codeDefinition))
+                if (unmatchedDigitalTypes.Contains(codeDefinition))
                 {
                     AddItem(Digital_Matched, codeDefinition, "CheckEntryLabel");
-                    torbeRaPhoneTypes.Remove(codeDefinition);
+                    unmatchedDigitalTypes.Remove(codeDefinition);
                 }
                 else
                 {
@@ -139,7 +139,7 @@ namespace BelraNor.Shell.Settings
                 }
             }
 
-            foreach (var sName in torbeRaPhoneTypes.OrderBy(n => n)) //what remains at this point are the leftover WH digital types
+            foreach (var sName in unmatchedDigitalTypes.OrderBy(n => n)) //what remains at this point are the leftover WH digital types
             {
                 AddItem(Digital_WHOnly, sName, "EntryLabel");
             }

@@ -32,23 +32,23 @@ namespace BelraNor.Shell.Settings
                 // "unable to connect" message without any gateway call.
                 var result = TorbeRaGateway.ConnectionStatus.NoLoginContext;
 
-                var connstuff = (BelraNor.Settings.ConnectionSettings)DataContext; //just to be sure
+                var connectionSettings = (BelraNor.Settings.ConnectionSettings)DataContext; //just to be sure
 
-                if (!string.IsNullOrWhiteSpace(connstuff.TorbeRaURLAsString) &&
-                    !string.IsNullOrWhiteSpace(connstuff.TorbeRaUserName) &&
-                    !string.IsNullOrWhiteSpace(connstuff.TorbeRaPasswordDecrypted))
+                if (!string.IsNullOrWhiteSpace(connectionSettings.TorbeRaURLAsString) &&
+                    !string.IsNullOrWhiteSpace(connectionSettings.TorbeRaUserName) &&
+                    !string.IsNullOrWhiteSpace(connectionSettings.TorbeRaPasswordDecrypted))
                 {
                     // The stage advances and settings persist only after the gateway reports OK;
                     // any other status leaves the stored stage unchanged.
-                    result = ValidateConnection(connstuff);
+                    result = ValidateConnection(connectionSettings);
 
                     if (result == TorbeRaGateway.ConnectionStatus.Ready)
                     {
                         // The processing option is written to the remote side before the local
                         // save, so a failing local Save can leave the two out of step.
-                        SaveBusinessProcessingOption(connstuff);
-                        connstuff.ConfigurationStage = ConfigurationStage.DefaultSettings;
-                        connstuff.Save(PluginMain.SessionContext);
+                        SaveBusinessProcessingOption(connectionSettings);
+                        connectionSettings.ConfigurationStage = ConfigurationStage.DefaultSettings;
+                        connectionSettings.Save(PluginMain.SessionContext);
                         return true;
                     }
 
@@ -93,9 +93,9 @@ namespace BelraNor.Shell.Settings
         public void SetTrustLinkedRecordsForMatching(bool value)
         {
 
-            var connstuff = (BelraNor.Settings.ConnectionSettings)DataContext; //just to be sure
+            var connectionSettings = (BelraNor.Settings.ConnectionSettings)DataContext; //just to be sure
 
-            connstuff.TrustLinkedRecordsForMatching = value;
+            connectionSettings.TrustLinkedRecordsForMatching = value;
         }
 
         private static TorbeRaGateway.ConnectionStatus ValidateConnection(BelraNor.Settings.ConnectionSettings settings)
