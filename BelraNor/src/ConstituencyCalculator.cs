@@ -171,11 +171,11 @@ namespace BelraNor
 				{
 					return true;
 				}
-				UserExtendedSync genderEquivalentSpouse = GetPrimaryUser(userRecord, spouseRecord, parameters.ParentSettings.ConstituentGenderMode);
+				UserExtendedSync primaryUser = GetPrimaryUser(userRecord, spouseRecord, parameters.ParentSettings.ConstituentGenderMode);
 				// GetPrimaryUser answers the same from either partner, so with distinct user_ids
 				// two partners reaching this step get opposite answers. The casts force reference
 				// comparison.
-				return (object)userRecord == (object)genderEquivalentSpouse;
+				return (object)userRecord == (object)primaryUser;
 			}
 			return true;
 		}

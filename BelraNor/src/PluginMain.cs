@@ -423,10 +423,10 @@ namespace BelraNor
         /// </summary>
         private static String BuildResourcePath(String basePath, String fileName)
         {
-            String tempPath = Path.Combine(basePath, fileName);
-            if (File.Exists(tempPath))
+            String pathBesideAssembly = Path.Combine(basePath, fileName);
+            if (File.Exists(pathBesideAssembly))
             {
-                return tempPath;
+                return pathBesideAssembly;
             }
             return Path.Combine(basePath, "resources", fileName);
         }

@@ -91,8 +91,7 @@ namespace BelraNor
 				CommonLog.LogEvent("Error loading plugin settings.", ex, System.Diagnostics.EventLogEntryType.Warning);
 				// Needs a subclass constructor taking (IBBSessionContext, String); without one the
 				// call throws.
-				var result = Activator.CreateInstance(typeof(T), sc, xml) as T;
-				return result;
+				return Activator.CreateInstance(typeof(T), sc, xml) as T;
 			}
 		}
 
@@ -138,10 +137,10 @@ namespace BelraNor
 				var result = new StringBuilder();
 				try
 				{
-					dynamic textStream = this.textStream.ReadAllToStream();
+					dynamic adoStream = this.textStream.ReadAllToStream();
 					// Assigned through dynamic with no cast, as the comment below explains; a cast
 					// resets Position to 0.
-					stream = textStream; // no (re)cast because we get .Position==0 then
+					stream = adoStream; // no (re)cast because we get .Position==0 then
 					stream.Position = 0;
 					var theText = String.Empty;
 					var firstCheck = false;

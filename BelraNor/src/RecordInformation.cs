@@ -121,10 +121,10 @@ namespace BelraNor
 			{
 				foreach (string name in nameInfo.Split(SPLITCHARS))
 				{
-					string title = name.Trim(TRIMCHARS);
-					if (title.Length >= 1)
+					string namePart = name.Trim(TRIMCHARS);
+					if (namePart.Length >= 1)
 					{
-						this.AddMatchInfoToCollection(nameType, CodeTableServer.ReplaceDiacritics(title));
+						this.AddMatchInfoToCollection(nameType, CodeTableServer.ReplaceDiacritics(namePart));
 					}
 				}
 			}
@@ -166,10 +166,10 @@ namespace BelraNor
 				{
 					foreach (string name in middleNameInfo.Split(SPLITCHARS))
 					{
-						string title = name.Trim(TRIMCHARS);
-						if (title.Length >= 1)
+						string namePart = name.Trim(TRIMCHARS);
+						if (namePart.Length >= 1)
 						{
-							this.AddMatchInfoToCollection(MatchInformationType.MiddleName, CodeTableServer.ReplaceDiacritics(title));
+							this.AddMatchInfoToCollection(MatchInformationType.MiddleName, CodeTableServer.ReplaceDiacritics(namePart));
 						}
 					}
 				}

@@ -329,10 +329,10 @@ namespace BelraNor
             }
 
 		    bool matchFound = false;
-			foreach(var git in whInfoItems)
+			foreach(var whItem in whInfoItems)
 			{
 				// An online item counts once, however many record items it matches.
-				if(reInfoItems.Any(g => matchCriterion.SuccessComparison(g, git)))
+				if(reInfoItems.Any(g => matchCriterion.SuccessComparison(g, whItem)))
 				{
                     //Match scores for matches
 					matchScore += matchCriterion.PointsPerMatch;

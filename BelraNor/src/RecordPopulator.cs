@@ -594,14 +594,14 @@ namespace BelraNor
             List<IAddress> previousAddresses = addresses.ToList();
             IAddress previousPrimaryAddress = previousAddresses.FirstOrDefault(a => a.IsPrimary);
 
-            int oldIntegrationId;
+            int previousPrimaryAddressId;
 
             // Only a current primary with a positive numeric Id is recorded; otherwise
             // PreviousPrimaryAddressId is left as it was.
-            if (previousPrimaryAddress != null && int.TryParse(previousPrimaryAddress.Id, out oldIntegrationId) && oldIntegrationId > 0)
+            if (previousPrimaryAddress != null && int.TryParse(previousPrimaryAddress.Id, out previousPrimaryAddressId) && previousPrimaryAddressId > 0)
             {
                 // make sure we accurately detect any IDs being removed from the primary spot
-                addresses.PreviousPrimaryAddressId = oldIntegrationId;
+                addresses.PreviousPrimaryAddressId = previousPrimaryAddressId;
             }
             
             // Start by matching up existing records
@@ -1727,10 +1727,10 @@ namespace BelraNor
                 {
                     if (occupation.vendor_external_id != null)
                     {
-                        IOrganizationRelation waAddress = organizations.FirstOrDefault(a => string.Equals(a.ImportID, occupation.vendor_external_id, StringComparison.OrdinalIgnoreCase));
-                        if (waAddress != null)
+                        IOrganizationRelation waOrganization = organizations.FirstOrDefault(a => string.Equals(a.ImportID, occupation.vendor_external_id, StringComparison.OrdinalIgnoreCase));
+                        if (waOrganization != null)
                         {
-                            matches.Add(new OrganizationRelationMatch() { Organization = waAddress, Occupation = occupation });
+                            matches.Add(new OrganizationRelationMatch() { Organization = waOrganization, Occupation = occupation });
                         }
                     }
                 }
@@ -1758,11 +1758,11 @@ namespace BelraNor
                     if (!matches.Any(a => a.Occupation.UserOccupatoinId == occupation.UserOccupatoinId))
                     {
                         // look for perfect matches on length and proper name
-                        IOrganizationRelation waAddress = organizations.FirstOrDefault(a => string.Equals(a.OrganizationName, businessName, StringComparison.OrdinalIgnoreCase) && string.Equals(a.Position, occupation.job_title, StringComparison.OrdinalIgnoreCase) && !matches.Any(b => string.Equals(b.Organization.Id, a.Id, StringComparison.Ordinal)));
+                        IOrganizationRelation waOrganization = organizations.FirstOrDefault(a => string.Equals(a.OrganizationName, businessName, StringComparison.OrdinalIgnoreCase) && string.Equals(a.Position, occupation.job_title, StringComparison.OrdinalIgnoreCase) && !matches.Any(b => string.Equals(b.Organization.Id, a.Id, StringComparison.Ordinal)));
 
-                        if (waAddress != null)
+                        if (waOrganization != null)
                         {
-                            matches.Add(new OrganizationRelationMatch() { Organization = waAddress, Occupation = occupation });
+                            matches.Add(new OrganizationRelationMatch() { Organization = waOrganization, Occupation = occupation });
                         }
                     }
                 }
@@ -1789,11 +1789,11 @@ namespace BelraNor
                         {
                             // The count covers already-paired organizations too, so a name held
                             // twice in RE never matches by name alone.
-                            IOrganizationRelation waAddress = organizations.FirstOrDefault(a => string.Equals(a.OrganizationName, businessName, StringComparison.OrdinalIgnoreCase) && !matches.Any(b => string.Equals(b.Organization.Id, a.Id, StringComparison.Ordinal)));
+                            IOrganizationRelation waOrganization = organizations.FirstOrDefault(a => string.Equals(a.OrganizationName, businessName, StringComparison.OrdinalIgnoreCase) && !matches.Any(b => string.Equals(b.Organization.Id, a.Id, StringComparison.Ordinal)));
 
-                            if (waAddress != null)
+                            if (waOrganization != null)
                             {
-                                matches.Add(new OrganizationRelationMatch() { Organization = waAddress, Occupation = occupation });
+                                matches.Add(new OrganizationRelationMatch() { Organization = waOrganization, Occupation = occupation });
                             }
                         }
                     }
@@ -1900,8 +1900,8 @@ namespace BelraNor
             }
             else 
             {
-                int addressId;
-                if (int.TryParse(primaryBusiness.Id, out addressId))
+                int relationId;
+                if (int.TryParse(primaryBusiness.Id, out relationId))
                 {
                     previousAddress = primaryBusiness.Address;
                 }

@@ -419,10 +419,10 @@ namespace BelraNor
             // this is used to avoid changes to Torbera from being considered newer than our sync date
             var lastSyncDateInLocalTime = ConvertToTorbeRaTime(lastSyncDate);
             // This sets LastSyncDate on the caller's own objects, not on copies. Only items with
-            // ObjectType 6 are touched.
+            // ObjectType User are touched.
             foreach (RepositoryItem i in data)
             {
-                if (i.ObjectType == 6)
+                if (i.ObjectType == (int)RepositoryItem.ObjectTypes.User)
                 {
                     i.LastSyncDate = lastSyncDateInLocalTime;
                 }
@@ -467,7 +467,7 @@ namespace BelraNor
             List<RepositoryItem> data = new List<RepositoryItem>();
             // The ExternalId is replaced with a unique value starting "!UNLINKED!". It stays
             // non-empty and never matches any other record.
-            data.Add(new RepositoryItem() { InternalId = userId, ExternalId = "!UNLINKED!" + Guid.NewGuid().ToString(), ObjectType = 6 });
+            data.Add(new RepositoryItem() { InternalId = userId, ExternalId = "!UNLINKED!" + Guid.NewGuid().ToString(), ObjectType = (int)RepositoryItem.ObjectTypes.User });
 
             DoWork((loginContext) =>
             {
@@ -981,10 +981,10 @@ namespace BelraNor
         internal static DateTime ConvertToTorbeRaTime(DateTimeOffset d)
         {
             // the value will already adjust by the CLR's perspective of our local timezone, and we need to account for TorbeRa telling us their configured time zone
-            var torbeRaTime = TorbeRaTimeZone;
-            if (!string.IsNullOrEmpty(torbeRaTime))
+            var torbeRaTimeZoneId = TorbeRaTimeZone;
+            if (!string.IsNullOrEmpty(torbeRaTimeZoneId))
             {
-                var torbeRaTimeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(torbeRaTime);
+                var torbeRaTimeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(torbeRaTimeZoneId);
 
                 // The offset was measured now, so it reflects whether daylight saving time applies
                 // now. If that differs for d, the result shifts by an hour. For example, with an

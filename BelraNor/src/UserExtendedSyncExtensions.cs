@@ -35,7 +35,7 @@ namespace BelraNor
 
 		public static GroupingMode GetGroupingMode(this UserExtendedSync user)
 		{
-			var gradeHasTeacher = false;
+			var hasFacultyStaffOrAlumniRole = false;
 			GroupingMode mode;
 			if (user.RoleList != null)
 			{
@@ -67,7 +67,7 @@ namespace BelraNor
 						case BaseRoles.PendingAdvisor:
 						case BaseRoles.PendingActivityLeader:
 						case BaseRoles.PendingDormSupervisor:
-							gradeHasTeacher = true;
+							hasFacultyStaffOrAlumniRole = true;
 							break;
 						default:
 							// Do nothing
@@ -75,7 +75,7 @@ namespace BelraNor
 					}
 				}
 			}
-			if (!gradeHasTeacher)
+			if (!hasFacultyStaffOrAlumniRole)
 				mode = GroupingMode.Family;
 			else
 				mode = GroupingMode.FacultyStaffAlumni;

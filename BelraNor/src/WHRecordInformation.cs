@@ -38,8 +38,7 @@ namespace BelraNor
 			RelationshipSync spouse = user.RelationshipList.Where(q => q.IsSpouse()).FirstOrDefault();
 			if (spouse != null)
 			{
-				string spouseLastname = spouse.Lastname;
-				this.AddNameInfo(MatchInformationType.LastName, spouseLastname);
+				this.AddNameInfo(MatchInformationType.LastName, spouse.Lastname);
 			}
 		}
 

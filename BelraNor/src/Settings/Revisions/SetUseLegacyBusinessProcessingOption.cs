@@ -11,13 +11,13 @@ namespace BelraNor.Settings.Revisions
             if(cSettings.ConfigurationStage != ConfigurationStage.NotConfigured)
             {
                 // Only SetupComplete sends true. Every other configured stage sends false.
-                bool v = cSettings.ConfigurationStage == ConfigurationStage.SetupComplete;
+                bool useLegacy = cSettings.ConfigurationStage == ConfigurationStage.SetupComplete;
                 TorbeRaGateway gateway = new TorbeRaGateway(cSettings.TorbeRaUserName,
                     cSettings.TorbeRaPasswordDecrypted,
                     cSettings.TorbeRaURLAsString);
                 // If this remote call throws, the runner does not record the revision and retries
                 // it on the next run.
-                gateway.SaveBusinessProcessingOption(v);
+                gateway.SaveBusinessProcessingOption(useLegacy);
             }
         }
     }
