@@ -16,13 +16,13 @@ namespace BelraNor.Shell.ReviewChanges
 		public static DependencyProperty VerticalOffsetProperty = DependencyProperty.RegisterAttached("VerticalOffset", typeof(double), typeof(ReviewDataSettingsView), new UIPropertyMetadata(0.0, OnVerticalOffsetChanged));
 
 		private WPFHost _host;
+		private UIElement _parent;
+		private string _originalRoleList;
 		/// <summary>
 		/// Constructor sets _ignoreRefreshUI to true so RefreshUI does nothing until
 		/// InitializeComponent has created the named elements; it is cleared just before the first
 		/// explicit refresh.
 		/// </summary>
-		private UIElement _parent;
-		private string _originalRoleList;
 		private bool _ignoreRefreshUI = true;
 
 		public ReviewDataSettingsView(WPFHost host, UIElement parent)
