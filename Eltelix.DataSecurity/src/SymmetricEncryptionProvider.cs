@@ -38,8 +38,8 @@ namespace Eltelix.DataSecurity {
     /// <summary>
     /// Creates encryption from an underlying symmetric encryption algorithm provider.
     /// 
-    /// <p>This implementation sets the provider's block size to 128 and key size to 256. This is because block size/key size are not currently
-    /// custimizable.</p>
+    /// <p>This implementation sets Rijndael's block size to 128 and key size to 256; the other algorithms keep their own block size,
+    /// and the initialization vector is cut to it. This is because block size/key size are not currently custimizable.</p>
     /// </summary>
     [Guid("F190FA40-38AF-4ab6-A700-245000EB853B"), ComVisible(true)]
     public sealed class SymmetricEncryptionProvider : IBBSymmetricEncryptionProvider, IDisposable
@@ -119,15 +119,17 @@ namespace Eltelix.DataSecurity {
                     break;
                 case SymmetricEncryptionAlgorhithm.Rijndael:
                     _provider = new RijndaelManaged();
+                    _provider.BlockSize = 128;
+                    _provider.KeySize = 256;
                     break;
                 case SymmetricEncryptionAlgorhithm.TripleDES:
                     _provider = new TripleDESCryptoServiceProvider();
                     break;
             }
-            _provider.BlockSize = 128;
-            _provider.KeySize = 256;
             _provider.Padding = PaddingMode.ISO10126;
-            _provider.IV = InitializationVector();
+            byte[] iv = InitializationVector();
+            Array.Resize(ref iv, _provider.BlockSize / 8);
+            _provider.IV = iv;
             _provider.Key = Common.Convert(key, true);
         }
 

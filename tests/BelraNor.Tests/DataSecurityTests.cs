@@ -28,6 +28,16 @@ namespace BelraNor.Tests
             Assert.Equal("p@ssw0rd!", se.Decrypt(cipher));
             Assert.Equal("", se.Encrypt(""));
             se.CloseDown();
+
+            // The 64-bit block algorithms, each with a key of a size it takes.
+            foreach (var (algorithm, key) in new[] { (SymmetricEncryptionAlgorhithm.DES, Key.Substring(0, 16)),
+                (SymmetricEncryptionAlgorhithm.RC2, Key.Substring(0, 32)), (SymmetricEncryptionAlgorhithm.TripleDES, Key.Substring(0, 48)) })
+            {
+                se = new SymmetricEncryptionProvider();
+                se.Init(algorithm, key);
+                Assert.Equal("p@ssw0rd!", se.Decrypt(se.Encrypt("p@ssw0rd!")));
+                se.CloseDown();
+            }
         }
 
         [Fact]
