@@ -99,9 +99,9 @@ namespace BelraNor.Shell.Matching
                     index++;
                 }
             }
-            // New ColumnDefinitions default to star width 1, so Width becomes the column count in
-            // pixels, e.g. 4 buttons give 4.
-            MainGrid.Width = MainGrid.ColumnDefinitions.Sum(q => q.Width.Value);
+            // New ColumnDefinitions default to star width 1, not pixels, so the width is left to
+            // Auto: the grid takes the width its buttons need.
+            MainGrid.Width = double.NaN;
             // The title spans every button column; with no buttons it spans the grid's single implicit column.
             TitleElement.SetValue(Grid.ColumnSpanProperty, Math.Max(1, MainGrid.ColumnDefinitions.Count));
         }
